@@ -1,3 +1,4 @@
+using Assets.Scripts.Scenes.ArCon;
 using Assets.Scripts.Util.HexagonUtil;
 using System;
 using System.Collections.Generic;
