@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Assets.Scripts.Accessibility;
 using UnityEngine;
 using Assets.Scripts.Util.HexagonUtil;
 

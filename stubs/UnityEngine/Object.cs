@@ -1,4 +1,9 @@
-// Stand-in for the Unity engine (not Unity itself): the base of every engine object.
+// Stand-in for the Unity engine (not Unity itself): the base of every engine object, with
+// Unity's "destroyed equals null" rule, Instantiate and Destroy.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
 namespace UnityEngine
 {
     public class Object
@@ -18,9 +23,46 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : false;
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name;
+
+        public static void Destroy(Object obj)
+        {
+            if (!obj) return;
+            if (obj is GameObject go) go.DestroyNow();
+            else if (obj is Component c) c.gameObject.RemoveComponent(c);
+            else obj.destroyed = true;
+        }
+
+        public static void Destroy(Object obj, float delay) => Destroy(obj);
+        public static void DestroyImmediate(Object obj) => Destroy(obj);
+
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            if (original is GameObject go) return go.CloneInto(parent) as T;
+            if (original is Component c) return c.gameObject.CloneInto(parent).GetComponent(c.GetType()) as T;
+            throw new NotSupportedException("Instantiate of " + original?.GetType());
+        }
+
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
     }
 
-    public class Sprite : Object { }
+    public class Sprite : Object
+    {
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
+        public Texture2D texture;
+    }
+
+    public class Texture2D : Object
+    {
+        public int width, height;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public bool LoadImage(byte[] data) => data != null && data.Length > 0;
+    }
+
     public class AudioClip : Object { }
-    public class GameObject : Object { }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DisallowMultipleComponent : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
 }

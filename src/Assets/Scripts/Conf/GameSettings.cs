@@ -6,6 +6,10 @@ namespace Assets.Scripts.Conf
     [Serializable]
     public class GameSettings
     {
+        public bool HighlightDisabledCells = true;
+        public BaselessCellTreatment BaselessCellTreatment = BaselessCellTreatment.Disable;
+        public ContradictingCellTreatment ContradictingCellTreatment = ContradictingCellTreatment.Error;
+
         public static readonly string[] SupportedLanguageCodes = { "en", "de" };
 
         /// <summary>A supported language code in lower case; anything else gives "en".</summary>

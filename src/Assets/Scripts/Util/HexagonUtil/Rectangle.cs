@@ -1,0 +1,21 @@
+namespace Assets.Scripts.Util.HexagonUtil
+{
+    /// <summary>An axis-aligned rectangle in world units.</summary>
+    public class Rectangle
+    {
+        public float Left, Bottom, Right, Top;
+
+        public Rectangle(float left, float bottom, float right, float top)
+        {
+            Left = left;
+            Bottom = bottom;
+            Right = right;
+            Top = top;
+        }
+
+        public float MiddleX() => (Left + Right) / 2f;
+        public float MiddleY() => (Bottom + Top) / 2f;
+        public float Width() => Right - Left;
+        public float Height() => Top - Bottom;
+    }
+}
