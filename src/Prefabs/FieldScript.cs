@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 using UnityEngine;
 using Assets.Scripts.Util.HexagonUtil;
+using Assets.Scripts.Scenes.ArCon;
 
 namespace Prefabs
 {

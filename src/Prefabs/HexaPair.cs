@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Assets.Scripts.Util;
+using HexagonUtil = Assets.Scripts.Util.HexagonUtil;
 
 namespace Prefabs
 {

@@ -1,6 +1,7 @@
 using Assets.Scripts.Conf;
 using Assets.Scripts.Scenes.ArCon;
 using Assets.Scripts.Util;
+using HexagonUtil = Assets.Scripts.Util.HexagonUtil;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Prefabs;
 using Assets.Scripts.Util;
+using HexagonUtil = Assets.Scripts.Util.HexagonUtil;
 
 namespace Prefabs
 {

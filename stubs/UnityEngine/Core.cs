@@ -74,16 +74,18 @@ namespace UnityEngine
     {
         static Dictionary<string, string> values;
 
-        static string FilePath
+        internal static string Folder
         {
             get
             {
                 string dir = Environment.GetEnvironmentVariable("UNITY_PLAYERPREFS_DIR");
                 if (string.IsNullOrEmpty(dir)) dir = Path.Combine(Path.GetTempPath(), "arcon-playerprefs");
                 Directory.CreateDirectory(dir);
-                return Path.Combine(dir, "playerprefs.json");
+                return dir;
             }
         }
+
+        static string FilePath => Path.Combine(Folder, "playerprefs.json");
 
         static Dictionary<string, string> Values
         {
@@ -116,6 +118,9 @@ namespace UnityEngine
     {
         /// <summary>The address the player was opened with; the start program sets it from its command line.</summary>
         public static string absoluteURL = "";
+
+        /// <summary>Where the player keeps its files: the folder named by UNITY_PLAYERPREFS_DIR.</summary>
+        public static string persistentDataPath => PlayerPrefs.Folder;
         public static Action QuitHandler;
         public static void Quit() { QuitHandler?.Invoke(); }
     }

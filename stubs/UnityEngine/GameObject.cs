@@ -14,12 +14,14 @@ namespace UnityEngine
         bool activeSelfValue = true;
         /// <summary>A prefab asset: its behaviours never run; Instantiate makes live copies.</summary>
         internal bool isAsset;
+        public int layer;
 
         public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] componentTypes)
         {
             this.name = name;
+            All.Add(this);
             var t = new Transform();
             if (componentTypes.Contains(typeof(RectTransform))) t = new RectTransform();
             Attach(t);
@@ -122,7 +124,14 @@ namespace UnityEngine
             destroyed = true;
         }
 
-        public static GameObject Find(string name) => Engine.Roots().Select(r => r.FindDeep(name)).FirstOrDefault(t => t != null && t.gameObject.activeInHierarchy)?.gameObject;
+        internal static readonly List<GameObject> All = new List<GameObject>();
+
+        /// <summary>The first active scene object of that name.</summary>
+        public static GameObject Find(string name)
+        {
+            All.RemoveAll(g => g.destroyed);
+            return All.FirstOrDefault(g => g.name == name && g.activeInHierarchy && !g.IsAsset);
+        }
 
         /// <summary>Deep copy of this object and its children under <paramref name="parent"/>, as Instantiate makes it.</summary>
         internal GameObject CloneInto(Transform parent)
@@ -171,6 +180,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => gameObject.components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>()
@@ -295,17 +305,6 @@ namespace UnityEngine
                 if (current == null) return null;
             }
             return current;
-        }
-
-        internal Transform FindDeep(string name)
-        {
-            if (gameObject.name == name) return this;
-            foreach (Transform c in children)
-            {
-                Transform found = c.FindDeep(name);
-                if (found != null) return found;
-            }
-            return null;
         }
 
         public bool IsChildOf(Transform other)
@@ -470,14 +469,12 @@ namespace UnityEngine
         internal static void Register(MonoBehaviour mb) => behaviours.Add(mb);
         internal static void Unregister(MonoBehaviour mb) => behaviours.Remove(mb);
 
-        internal static IEnumerable<Transform> Roots() =>
-            behaviours.Select(b => b.transform.root).Distinct().ToList();
-
         /// <summary>Forgets every object (a fresh scene, for the next launch or test).</summary>
         public static void Reset()
         {
-            foreach (MonoBehaviour mb in behaviours.ToArray())
-                if (mb.gameObject != null && !mb.gameObject.destroyed) mb.gameObject.transform.root.gameObject.DestroyNow();
+            foreach (GameObject go in GameObject.All.ToArray())
+                if (go.transform.parent == null) go.DestroyNow();
+            GameObject.All.Clear();
             behaviours.Clear();
             FrameCount = 0;
             Time.Reset();
@@ -515,6 +512,7 @@ namespace UnityEngine
             foreach (MonoBehaviour mb in behaviours.ToArray())
                 foreach (Coroutine co in mb.coroutines.ToArray())
                     if (!co.done && Ready(co)) Step(co);
+            Input.EndFrame();
         }
 
         static bool Ready(Coroutine co)

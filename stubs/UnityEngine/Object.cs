@@ -58,7 +58,11 @@ namespace UnityEngine
         public bool LoadImage(byte[] data) => data != null && data.Length > 0;
     }
 
-    public class AudioClip : Object { }
+    public class AudioClip : Object
+    {
+        /// <summary>Seconds; the blank placeholder clips last one second.</summary>
+        public float length = 1f;
+    }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DisallowMultipleComponent : Attribute { }

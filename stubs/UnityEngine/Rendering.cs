@@ -24,6 +24,7 @@ namespace TMPro
 
     public class TextMeshPro : Component
     {
+        public int sortingOrder;
         public string text = "";
         public Color color = Color.white;
         public Color faceColor = Color.white;

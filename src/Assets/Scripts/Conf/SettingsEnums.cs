@@ -26,3 +26,28 @@ namespace Assets.Scripts.Conf
         Error = 1
     }
 }
+
+namespace Assets.Scripts.Conf
+{
+    /// <summary>The number representation the player prefers; its code is a <see cref="Assets.Scripts.Scenes.ArCon.NumberRepresentation"/> code.</summary>
+    public enum NumberRepresentationPreference
+    {
+        Decimal = 0,
+        Hexadecimal,
+        Binary,
+        Octal,
+        DecimalComplement,
+        HexadecimalComplement,
+        BinaryComplement,
+        OctalComplement
+    }
+
+    /// <summary>Whose game is on the field; it decides the field colours and whether a solve scores.</summary>
+    public enum FieldSessionMode
+    {
+        GeneratedPlay,
+        OwnPlay,
+        CompetitionPlay,
+        Edit
+    }
+}

@@ -62,7 +62,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         private GameModeType _gameMode = GameModeType.Classic;
         public GameModeType GameMode => _gameMode;
-        public bool IsPlayLikeMode => _gameMode == GameModeType.Classic || _gameMode == GameModeType.Tutorial;
+        public bool IsPlayLikeMode => _gameMode == GameModeType.Classic || _gameMode == GameModeType.Tutorial || _gameMode == GameModeType.Hexplayer;
 
         public Game PendingPresetGame;
         public string PendingTutorialName;

@@ -109,7 +109,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
             // Each connected cell is processed on its own, so every one gets its status checked
             // and grounding recomputed.
-            List<HexaScript> lstSet = HexaScriptHelper.FindConnectedHexasByPairList(
+            HashSet<HexaScript> lstSet = HexaScriptHelper.FindConnectedHexasByPairList(
                 HexaScriptHelper.FindConnectedPairs(slst));
 
             foreach (HexaScript hex in lstSet)
@@ -1042,7 +1042,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
             // Only hex and the cells directly connected to it get CheckMyStatus. Grounding is then
             // recomputed for the whole field.
-            HexaScript[] effektedCells = hex.GetConnectedCells();
+            List<HexaScript> effektedCells = hex.GetConnectedCells();
             foreach (HexaScript cell in effektedCells)
             {
                 cell.CheckMyStatus();

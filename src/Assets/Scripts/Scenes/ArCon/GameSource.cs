@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Assets.Scripts.Prefabs;
+using Prefabs;
 using Assets.Scripts.Util.HexagonUtil;
 
 namespace Assets.Scripts.Scenes.ArCon
@@ -329,11 +329,11 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Candidates are drawn only from cells in state None that have one agreeing value and pass
-        /// the row limit, so each valid cell has the same chance.
+        /// Candidates are drawn only from empty cells that their pairs mark Set (one agreeing value)
+        /// and that pass the row limit, so each valid cell has the same chance.
         /// </summary>
         private HexaScript generateNewMove(List<(int x, int y, bool isMiddle)> pathSoFar, int colCnt, int halfRowCnt)
-        {   var none = pf.HexasByState[HexaState.None];
+        {   var none = pf.HexasByState.GetValueOrDefault(HexaState.Set, new SortedSet<HexaScript>());
 
             // Pick valid candidates first, then draw uniformly from them.
             var candidates = new List<(HexaScript hex, int value, bool isMiddle)>();

@@ -310,7 +310,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			// preview, so cancelling has to copy the whole baseline back and then re-apply the
 			// language and volumes that were previewed.
 			baselinePrefs.ApplyTo(disp.MyUserConf.MyGameSettings);
-			disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistPlayerPrefs: false);
+			disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistSettings: false);
 			disp.GameAudioSCR?.ApplyVolumes(
 				disp.MyUserConf.MyGameSettings.BackgroundMusicVolumePercent,
 				disp.MyUserConf.MyGameSettings.SoundEffectsVolumePercent);
@@ -356,7 +356,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			if (disp?.MyUserConf?.MyGameSettings == null)
 				return;
 
-			disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistPlayerPrefs: false);
+			disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistSettings: false);
 			ArConUiStyleProvider.ApplyFromGameSettings(disp.MyUserConf.MyGameSettings);
 			ArConUiStyleProvider.ApplyAndRefresh();
 			disp.GameAudioSCR?.ApplyVolumes(
@@ -819,7 +819,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			string code = GameSettings.SupportedLanguageCodes[index];
 			// The language is applied without persisting it; only saving keeps it, and cancel
 			// re-applies the baseline language.
-			disp.ApplyLanguage(code, persistPlayerPrefs: false);
+			disp.ApplyLanguage(code, persistSettings: false);
 			// The labels are rebuilt right away so the dialog itself shows the newly chosen
 			// language.
 			ApplyLocalizedLabels();
@@ -894,7 +894,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
 			ArConUgUiDialogScaffold.ApplyDropdownLayout(baselessCellsDropdown, baselessCellsDropdownTemplateRt, 3, dialogMetrics);
 
-			BaselessCellTreatment selected = disp?.MyUserConf?.MyGameSettings?.BaselessCellTreatment ?? BaselessCellTreatment.DisableCell;
+			BaselessCellTreatment selected = disp?.MyUserConf?.MyGameSettings?.BaselessCellTreatment ?? BaselessCellTreatment.Disable;
 
 			suppressDropdownCallback = true;
 			baselessCellsDropdown.ClearOptions();
@@ -1012,7 +1012,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			// Reset only changes the live settings and does not save them, so it stays an unsaved
 			// change that cancel can undo.
 			disp.MyUserConf.MyGameSettings.ApplyPersistedSettingsDefaults();
-			disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistPlayerPrefs: false);
+			disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistSettings: false);
 			ArConUiStyleProvider.ApplyFromGameSettings(disp.MyUserConf.MyGameSettings);
 			ArConUiStyleProvider.ApplyAndRefresh();
 			// The UI is resynced after the defaults and the theme are applied, so the fields show

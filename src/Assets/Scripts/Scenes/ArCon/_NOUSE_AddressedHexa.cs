@@ -1,4 +1,4 @@
-using Assets.Scripts.Prefabs;
+using Prefabs;
 using Assets.Scripts.Util;
 
 namespace Assets.Scripts.Scenes.ArCon {

@@ -5,12 +5,12 @@ namespace Assets.Scripts.Util.HexagonUtil
     {
         public float Left, Bottom, Right, Top;
 
-        public Rectangle(float left, float bottom, float right, float top)
+        public Rectangle(double left, double bottom, double right, double top)
         {
-            Left = left;
-            Bottom = bottom;
-            Right = right;
-            Top = top;
+            Left = (float)left;
+            Bottom = (float)bottom;
+            Right = (float)right;
+            Top = (float)top;
         }
 
         public float MiddleX() => (Left + Right) / 2f;

@@ -1,7 +1,7 @@
 using Assets.Scripts.Conf;
 using Prefabs;
 
-namespace Assets.Scripts.Util
+namespace Assets.Scripts.Conf
 {
     /// <summary>How the play field's settings turn a cell's state into what the player sees and may edit.</summary>
     public static class PlayFieldPresentation

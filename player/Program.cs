@@ -1,0 +1,234 @@
+// The start program: builds the scene, runs frames, takes the player's input as plain commands on
+// standard input and prints the screen as text after each.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Assets.Scripts.Auth;
+using Assets.Scripts.Scenes.ArCon;
+using Prefabs;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Player
+{
+    public static class Program
+    {
+        private const string Help =
+            "commands: key K | type TEXT | cell X Y | choice X Y | click X Y | button NAME | toggle NAME |\n" +
+            "          field NAME TEXT | dropdown NAME INDEX | slider NAME VALUE | frames N | wait SECONDS |\n" +
+            "          clipboard TEXT | clipboard? | screen | quit";
+
+        private static bool quit;
+        private static DispatcherScript disp;
+
+        public static int Main(string[] args)
+        {
+            if (args.Length > 0)
+                Application.absoluteURL = args[0];
+            Application.QuitHandler = () => quit = true;
+            disp = Scene.Build();
+            Frames(10);
+            Console.WriteLine(Help);
+            Print();
+            string line;
+            while (!quit && (line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#"))
+                    continue;
+                Console.WriteLine("> " + line);
+                try
+                {
+                    Run(line);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("error: " + ex.Message);
+                }
+                if (quit)
+                    break;
+                Print();
+            }
+            Console.WriteLine(quit ? "(the game has quit)" : "(end of input)");
+            return 0;
+        }
+
+        private static void Frames(int count)
+        {
+            for (int i = 0; i < count && !quit; i++)
+                Engine.Frame();
+        }
+
+        private static void Run(string line)
+        {
+            string[] p = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            string arg = p.Length > 1 ? line.Substring(line.IndexOf(' ') + 1) : "";
+            switch (p[0])
+            {
+                case "key":
+                    Input.PressKey(Enum.Parse<KeyCode>(arg, true));
+                    break;
+                case "type":
+                    foreach (char c in arg)
+                    {
+                        Input.PressKey(c == '-' ? KeyCode.Minus : char.IsDigit(c) ? KeyCode.Alpha0 + (c - '0') : Enum.Parse<KeyCode>(c.ToString(), true));
+                        Frames(1);
+                    }
+                    break;
+                case "cell":
+                case "choice":
+                    FieldScript field = p[0] == "cell" ? disp.GameControllerSCR.PlayFieldScript : disp.GameControllerSCR.ChoiceFieldScript;
+                    HexaScript cell = field.HpArr.GetObj(int.Parse(p[1]), int.Parse(p[2]));
+                    Input.Click(Camera.main.WorldToScreenPoint(cell.transform.position));
+                    break;
+                case "click":
+                    Input.Click(new Vector3(float.Parse(p[1]), float.Parse(p[2])));
+                    break;
+                case "button":
+                    Find<Button>(arg).OnPointerClick(new PointerEventData());
+                    break;
+                case "toggle":
+                    Find<Toggle>(arg).OnPointerClick(new PointerEventData());
+                    break;
+                case "field":
+                    TMP_InputField input = Find<TMP_InputField>(p[1]);
+                    input.SetTextWithoutNotify("");
+                    input.TypeText(p.Length > 2 ? p[2] : "");
+                    break;
+                case "dropdown":
+                    TMP_Dropdown dropdown = Find<TMP_Dropdown>(p[1]);
+                    dropdown.value = int.TryParse(p[2], out int index) ? index : dropdown.options.FindIndex(o => o.text == p[2]);
+                    break;
+                case "slider":
+                    Find<Slider>(p[1]).value = float.Parse(p[2]);
+                    break;
+                case "frames":
+                    Frames(int.Parse(arg));
+                    return;
+                case "wait":
+                    Frames((int)Math.Ceiling(float.Parse(arg) / Time.FrameSeconds));
+                    return;
+                case "clipboard":
+                    GUIUtility.systemCopyBuffer = arg;
+                    return;
+                case "clipboard?":
+                    Console.WriteLine("clipboard: " + GUIUtility.systemCopyBuffer);
+                    return;
+                case "screen":
+                    return;
+                case "quit":
+                    quit = true;
+                    return;
+                default:
+                    Console.WriteLine(Help);
+                    return;
+            }
+            Frames(4);
+        }
+
+        /// <summary>The active object of that name (the last one built, as on top) with the component.</summary>
+        private static T Find<T>(string name) where T : Component
+        {
+            T found = disp.GetComponentsInChildren<T>().LastOrDefault(c => c.gameObject.name == name);
+            if (found == null)
+                throw new InvalidOperationException("no active " + typeof(T).Name + " named " + name);
+            return found;
+        }
+
+        private static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]+>", "").Replace("\n", " / ");
+
+        private static void Print()
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine("---- state " + disp.MainState + "/" + disp.GameMode + ", online " + (GServerConnectivityService.IsOnline ? "yes" : "no")
+                          + ", " + Sound());
+            Describe(disp.transform, sb);
+            if (disp.GameControllerGO.activeInHierarchy && disp.GameControllerSCR.PlayFieldScript?.HpArr != null)
+                Grid(sb);
+            Console.Write(sb.ToString());
+        }
+
+        private static string Sound()
+        {
+            AudioSource[] sources = disp.GetComponents<AudioSource>();
+            var parts = sources.Where(s => s.isPlaying).Select(s => "playing " + s.clip?.name + " at " + Mathf.RoundToInt(s.volume * 100) + "%").ToList();
+            AudioSource shot = sources.FirstOrDefault(s => s.lastOneShot != null);
+            if (shot != null)
+            {
+                parts.Add("last sound " + shot.lastOneShot.name);
+                foreach (AudioSource s in sources)
+                    s.lastOneShot = null;
+            }
+            return parts.Count == 0 ? "silent" : string.Join(", ", parts);
+        }
+
+        private static void Describe(Transform t, StringBuilder sb)
+        {
+            if (!t.gameObject.activeInHierarchy || t.gameObject.name == "GameController")
+                return;
+            GameObject go = t.gameObject;
+            string item = null;
+            if (go.GetComponent<Button>() is Button b)
+                item = "[" + go.name + ": " + Plain(go.GetComponentInChildren<TMP_Text>()?.text) + (b.interactable ? "" : " (off)") + "]";
+            else if (go.GetComponent<Toggle>() is Toggle tg)
+                item = (tg.isOn ? "(x) " : "( ) ") + go.name + ": " + Plain(go.GetComponentInChildren<TMP_Text>()?.text);
+            else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dd)
+                item = "<" + go.name + ": " + string.Join(" | ", dd.options.Select((o, i) => (i == dd.value ? "*" : "") + o.text)) + ">";
+            else if (go.GetComponent<TMP_InputField>() is TMP_InputField f)
+                item = "{" + go.name + ": " + f.text + "}";
+            else if (go.GetComponent<Slider>() is Slider sl)
+                item = go.name + " = " + sl.value;
+            else if (go.GetComponent<Image>() is Image img && img.sprite != null && img.enabled && go.GetComponent<Button>() == null)
+                item = go.name + " icon " + img.sprite.name;
+            else if (go.GetComponent<TMP_Text>() is TMP_Text text && !string.IsNullOrWhiteSpace(text.text))
+                item = go.name + ": " + Plain(text.text);
+            if (item != null)
+                sb.AppendLine("  " + item);
+            if (item != null && item.StartsWith("[") || go.GetComponent<TMP_Dropdown>() != null || go.GetComponent<TMP_InputField>() != null || go.GetComponent<Toggle>() != null)
+                return;
+            foreach (Transform child in t)
+                Describe(child, sb);
+        }
+
+        private static readonly Dictionary<HexaState, char> Marks = new Dictionary<HexaState, char>
+        {
+            { HexaState.None, '.' }, { HexaState.Source, 'S' }, { HexaState.Target, 'T' }, { HexaState.Set, '=' },
+            { HexaState.SetAndGrounded, 'g' }, { HexaState.SetAndUngrounded, 'u' }, { HexaState.Error, '!' },
+            { HexaState.Conflict, '?' }, { HexaState.Changing, '~' }, { HexaState.Disabled, '#' }, { HexaState.Free, ' ' }
+        };
+
+        private static void Grid(StringBuilder sb)
+        {
+            GameControllerScript game = disp.GameControllerSCR;
+            Vector3? lens = game.FocusLensGO != null && game.FocusLensGO.activeSelf ? game.FocusLensGO.transform.position : (Vector3?)null;
+            var grid = game.PlayFieldScript.HpArr;
+            sb.AppendLine("  message: " + Plain(disp.GetComponentsInChildren<TMP_Text>().FirstOrDefault(x => x.gameObject.name == "MessageText")?.text));
+            sb.AppendLine("  play field (mark, value; * focus):");
+            for (int y = 0; y < grid.GetRowCount(0); y++)
+            {
+                var row = new StringBuilder("   ");
+                for (int x = 0; x < grid.GetColumnCount(); x++)
+                {
+                    HexaScript h = grid.GetObj(x, y);
+                    bool focus = lens.HasValue && h.transform.position.x == lens.Value.x && h.transform.position.y == lens.Value.y;
+                    row.Append(focus ? '*' : ' ').Append(h.IsStrictConstructionLocked && h.MyState == HexaState.None ? '#' : Marks[h.MyState]).Append((h.Text ?? "").PadRight(3));
+                }
+                sb.AppendLine(row.ToString().TrimEnd());
+            }
+            var choice = game.ChoiceFieldScript.HpArr;
+            var keys = new List<string>();
+            for (int y = 0; y < choice.GetRowCount(0); y++)
+                for (int x = 0; x < choice.GetColumnCount(); x++)
+                {
+                    HexaScript h = choice.GetObj(x, y);
+                    if (h.gameObject.activeSelf)
+                        keys.Add(h.Text + (h.MyState == HexaState.Disabled ? "(off)" : ""));
+                }
+            sb.AppendLine("  choice: " + string.Join(" ", keys));
+        }
+    }
+}
