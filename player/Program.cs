@@ -30,6 +30,7 @@ namespace Player
             if (args.Length > 0)
                 Application.absoluteURL = args[0];
             Application.QuitHandler = () => quit = true;
+            Engine.FrameDelayMs = (int)(Time.FrameSeconds * 1000);
             disp = Scene.Build();
             Frames(10);
             Console.WriteLine(Help);
@@ -206,7 +207,6 @@ namespace Player
             GameControllerScript game = disp.GameControllerSCR;
             Vector3? lens = game.FocusLensGO != null && game.FocusLensGO.activeSelf ? game.FocusLensGO.transform.position : (Vector3?)null;
             var grid = game.PlayFieldScript.HpArr;
-            sb.AppendLine("  message: " + Plain(disp.GetComponentsInChildren<TMP_Text>().FirstOrDefault(x => x.gameObject.name == "MessageText")?.text));
             sb.AppendLine("  play field (mark, value; * focus):");
             for (int y = 0; y < grid.GetRowCount(0); y++)
             {

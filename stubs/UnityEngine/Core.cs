@@ -133,7 +133,9 @@ namespace UnityEngine
 
     public static class Random
     {
-        public static System.Random Source = new System.Random();
+        /// <summary>Seeded from UNITY_RANDOM_SEED when it is set, so a run can be repeated.</summary>
+        public static System.Random Source = int.TryParse(Environment.GetEnvironmentVariable("UNITY_RANDOM_SEED"), out int seed)
+            ? new System.Random(seed) : new System.Random();
         public static int Range(int min, int maxExclusive) => Source.Next(min, maxExclusive);
         public static float Range(float min, float max) => min + (float)Source.NextDouble() * (max - min);
         public static float value => (float)Source.NextDouble();

@@ -495,9 +495,17 @@ namespace UnityEngine
             return result;
         }
 
+        /// <summary>Real milliseconds a frame lasts at least (0: frames run as fast as they can).</summary>
+        public static int FrameDelayMs;
+        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        static long lastFrameMs;
+
         /// <summary>Runs one frame.</summary>
         public static void Frame()
         {
+            long wait = lastFrameMs + FrameDelayMs - clock.ElapsedMilliseconds;
+            if (wait > 0) System.Threading.Thread.Sleep((int)wait);
+            lastFrameMs = clock.ElapsedMilliseconds;
             Time.Advance();
             FrameCount++;
             foreach (MonoBehaviour mb in behaviours.ToArray())
