@@ -25,14 +25,13 @@ namespace Player
         private static bool quit;
         private static DispatcherScript disp;
 
+        /// <summary>True once the game has quit.</summary>
+        public static bool HasQuit => quit;
+
         public static int Main(string[] args)
         {
-            if (args.Length > 0)
-                Application.absoluteURL = args[0];
-            Application.QuitHandler = () => quit = true;
             Engine.FrameDelayMs = (int)(Time.FrameSeconds * 1000);
-            disp = Scene.Build();
-            Frames(10);
+            Launch(args.Length > 0 ? args[0] : "");
             Console.WriteLine(Help);
             Print();
             string line;
@@ -58,13 +57,25 @@ namespace Player
             return 0;
         }
 
-        private static void Frames(int count)
+        /// <summary>Starts the game (opened with <paramref name="url"/>) and runs its first frames.</summary>
+        public static DispatcherScript Launch(string url)
+        {
+            quit = false;
+            Application.absoluteURL = url ?? "";
+            Application.QuitHandler = () => quit = true;
+            disp = Scene.Build();
+            Frames(10);
+            return disp;
+        }
+
+        public static void Frames(int count)
         {
             for (int i = 0; i < count && !quit; i++)
                 Engine.Frame();
         }
 
-        private static void Run(string line)
+        /// <summary>Carries out one command, as typed, and runs the frames that follow it.</summary>
+        public static void Run(string line)
         {
             string[] p = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             string arg = p.Length > 1 ? line.Substring(line.IndexOf(' ') + 1) : "";
@@ -132,7 +143,7 @@ namespace Player
         }
 
         /// <summary>The active object of that name (the last one built, as on top) with the component.</summary>
-        private static T Find<T>(string name) where T : Component
+        public static T Find<T>(string name) where T : Component
         {
             T found = disp.GetComponentsInChildren<T>().LastOrDefault(c => c.gameObject.name == name);
             if (found == null)
@@ -142,7 +153,10 @@ namespace Player
 
         private static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]+>", "").Replace("\n", " / ");
 
-        private static void Print()
+        public static void Print() => Console.Write(ScreenText());
+
+        /// <summary>The screen as text: the active texts and controls, and the play field's grid.</summary>
+        public static string ScreenText()
         {
             var sb = new StringBuilder();
             sb.AppendLine("---- state " + disp.MainState + "/" + disp.GameMode + ", online " + (GServerConnectivityService.IsOnline ? "yes" : "no")
@@ -150,7 +164,7 @@ namespace Player
             Describe(disp.transform, sb);
             if (disp.GameControllerGO.activeInHierarchy && disp.GameControllerSCR.PlayFieldScript?.HpArr != null)
                 Grid(sb);
-            Console.Write(sb.ToString());
+            return sb.ToString();
         }
 
         private static string Sound()
