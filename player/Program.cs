@@ -183,7 +183,8 @@ namespace Player
 
         private static void Describe(Transform t, StringBuilder sb)
         {
-            if (!t.gameObject.activeInHierarchy || t.gameObject.name == "GameController")
+            // A disabled canvas draws nothing below it.
+            if (!t.gameObject.activeInHierarchy || t.gameObject.name == "GameController" || t.GetComponent<Canvas>() is Canvas c && !c.enabled)
                 return;
             GameObject go = t.gameObject;
             string item = null;
