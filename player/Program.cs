@@ -181,33 +181,37 @@ namespace Player
             return parts.Count == 0 ? "silent" : string.Join(", ", parts);
         }
 
-        private static void Describe(Transform t, StringBuilder sb)
+        private static void Describe(Transform t, StringBuilder sb, GameObject skip = null)
         {
             // A disabled canvas draws nothing below it.
-            if (!t.gameObject.activeInHierarchy || t.gameObject.name == "GameController" || t.GetComponent<Canvas>() is Canvas c && !c.enabled)
+            if (!t.gameObject.activeInHierarchy || t.gameObject == skip || t.gameObject.name == "GameController"
+                || t.GetComponent<Canvas>() is Canvas c && !c.enabled)
                 return;
             GameObject go = t.gameObject;
+            TMP_Text label = go.GetComponentInChildren<TMP_Text>();
             string item = null;
             if (go.GetComponent<Button>() is Button b)
-                item = "[" + go.name + ": " + Plain(go.GetComponentInChildren<TMP_Text>()?.text) + (b.interactable ? "" : " (off)") + "]";
+                item = "[" + go.name + ": " + Plain(label?.text) + (b.interactable ? "" : " (off)") + "]";
             else if (go.GetComponent<Toggle>() is Toggle tg)
-                item = (tg.isOn ? "(x) " : "( ) ") + go.name + ": " + Plain(go.GetComponentInChildren<TMP_Text>()?.text);
+                item = (tg.isOn ? "(x) " : "( ) ") + go.name + ": " + Plain(label?.text);
             else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dd)
                 item = "<" + go.name + ": " + string.Join(" | ", dd.options.Select((o, i) => (i == dd.value ? "*" : "") + o.text)) + ">";
             else if (go.GetComponent<TMP_InputField>() is TMP_InputField f)
                 item = "{" + go.name + ": " + f.text + "}";
             else if (go.GetComponent<Slider>() is Slider sl)
                 item = go.name + " = " + sl.value;
-            else if (go.GetComponent<Image>() is Image img && img.sprite != null && img.enabled && go.GetComponent<Button>() == null)
+            else if (go.GetComponent<Image>() is Image img && img.sprite != null && img.enabled)
                 item = go.name + " icon " + img.sprite.name;
             else if (go.GetComponent<TMP_Text>() is TMP_Text text && !string.IsNullOrWhiteSpace(text.text))
                 item = go.name + ": " + Plain(text.text);
             if (item != null)
                 sb.AppendLine("  " + item);
-            if (item != null && item.StartsWith("[") || go.GetComponent<TMP_Dropdown>() != null || go.GetComponent<TMP_InputField>() != null || go.GetComponent<Toggle>() != null)
+            // A control shows its own label; what else lies below it (a tooltip) is shown too.
+            if (go.GetComponent<TMP_Dropdown>() != null || go.GetComponent<TMP_InputField>() != null)
                 return;
+            bool control = go.GetComponent<Button>() != null || go.GetComponent<Toggle>() != null;
             foreach (Transform child in t)
-                Describe(child, sb);
+                Describe(child, sb, control ? label?.gameObject : skip);
         }
 
         private static readonly Dictionary<HexaState, char> Marks = new Dictionary<HexaState, char>
