@@ -142,10 +142,21 @@ namespace Player
             Frames(4);
         }
 
-        /// <summary>The active object of that name (the last one built, as on top) with the component.</summary>
+        /// <summary>
+        /// The active object of that name (the last one built, as on top) with the component; a name
+        /// "Parent/Child" picks a child of a named parent.
+        /// </summary>
         public static T Find<T>(string name) where T : Component
         {
-            T found = disp.GetComponentsInChildren<T>().LastOrDefault(c => c.gameObject.name == name);
+            string[] path = name.Split('/');
+            T found = disp.GetComponentsInChildren<T>().LastOrDefault(c =>
+            {
+                Transform t = c.transform;
+                for (int i = path.Length - 1; i >= 0; i--, t = t.parent)
+                    if (t == null || t.gameObject.name != path[i])
+                        return false;
+                return true;
+            });
             if (found == null)
                 throw new InvalidOperationException("no active " + typeof(T).Name + " named " + name);
             return found;
@@ -193,7 +204,7 @@ namespace Player
             if (go.GetComponent<Button>() is Button b)
                 item = "[" + go.name + ": " + Plain(label?.text) + (b.interactable ? "" : " (off)") + "]";
             else if (go.GetComponent<Toggle>() is Toggle tg)
-                item = (tg.isOn ? "(x) " : "( ) ") + go.name + ": " + Plain(label?.text);
+                item = (tg.isOn ? "(x) " : "( ) ") + go.name + ": " + Plain(label?.text) + (tg.interactable ? "" : " (off)");
             else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dd)
                 item = "<" + go.name + ": " + string.Join(" | ", dd.options.Select((o, i) => (i == dd.value ? "*" : "") + o.text)) + ">";
             else if (go.GetComponent<TMP_InputField>() is TMP_InputField f)
