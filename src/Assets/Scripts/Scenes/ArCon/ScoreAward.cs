@@ -35,7 +35,7 @@ namespace Assets.Scripts.Scenes.ArCon
         public static MoveSoundOutcome Resolve(bool isPlayLike, bool wasUndoRedo, GameEventType eventType,
             string oldValue, string newValue, HexaState newState)
         {
-            if (!isPlayLike || wasUndoRedo || eventType != GameEventType.VALUE_CHANGED || oldValue == newValue)
+            if (!isPlayLike || wasUndoRedo || eventType != GameEventType.VALUE_CHANGED)
                 return MoveSoundOutcome.None;
             if (string.IsNullOrEmpty(newValue))
                 return MoveSoundOutcome.CellDeleted;

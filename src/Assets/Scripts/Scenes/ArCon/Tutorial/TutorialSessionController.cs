@@ -163,12 +163,14 @@ namespace Assets.Scripts.Scenes.ArCon.Tutorial
             {
                 HexaScript cell = game.PlayFieldScript.HpArr.GetObj(x, y);
                 cell.Text = NumberRepresentation.Active.Format(v);
+                cell.IsStrictConstructionLocked = false;
                 cell.MyState = HexaState.Source;
             }
             if (step.RecVal != null)
             {
                 HexaScript cell = game.PlayFieldScript.HpArr.GetObj(step.RecVal.Value.x, step.RecVal.Value.y);
                 cell.Text = "";
+                cell.IsStrictConstructionLocked = false;
                 cell.MyState = HexaState.None;
                 Conf.FocusLensGeometry.SetVisible(game.FocusLensGO, true);
             }
