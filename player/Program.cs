@@ -202,7 +202,8 @@ namespace Player
             TMP_Text label = go.GetComponentInChildren<TMP_Text>();
             string item = null;
             if (go.GetComponent<Button>() is Button b)
-                item = "[" + go.name + ": " + Plain(label?.text) + (b.interactable ? "" : " (off)") + "]";
+                item = "[" + go.name + ": " + Plain(label?.text) + (b.interactable ? "" : " (off)") + "]"
+                       + (go.GetComponent<Image>() is Image bi && bi.sprite != null && bi.enabled ? " icon " + bi.sprite.name : "");
             else if (go.GetComponent<Toggle>() is Toggle tg)
                 item = (tg.isOn ? "(x) " : "( ) ") + go.name + ": " + Plain(label?.text) + (tg.interactable ? "" : " (off)");
             else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dd)

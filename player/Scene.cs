@@ -26,7 +26,7 @@ namespace Player
 
             var root = new GameObject("Dispatcher");
 
-            GameObject upper = Child(root, "UpperMenuController");
+            GameObject upper = Child(root, "UpperMenuController", typeof(RectTransform));
             GameObject canvas = Child(upper, "Canvas", typeof(RectTransform));
             canvas.AddComponent<Canvas>();
             GameObject panel = Child(canvas, "UpperPanel", typeof(RectTransform));

@@ -38,6 +38,7 @@ public abstract class GameTest : IDisposable
     protected DispatcherScript Launch(string url = "", bool agree = true)
     {
         Disp = Program.Launch(url);
+        RunUntil(() => Disp.IsStartupComplete || Program.ScreenText().Contains("agreement_agree"));
         if (agree && Program.ScreenText().Contains("agreement_agree"))
             Run("button agreement_agree");
         return Disp;

@@ -40,6 +40,8 @@ namespace Assets.Scripts.Scenes.ArCon
             disp.MyUserConf.LoadUserGames();
             AuthSession.Instance.LoadPersistedRefreshToken();
             AuthSession.Instance.LoadOfflineSessionIfNeeded();
+            // A kept session is taken up again when the server answers.
+            yield return UserPrefsSyncService.TryRestoreOnlineSessionRoutine(disp.MyUserConf);
 
             yield return ShowAccountAgreementIfNeeded();
             if (agreementCancelled)
