@@ -79,9 +79,9 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
+        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.FindInChildren<T>(includeInactive);
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.FindAllInChildren<T>(includeInactive);
 
         public void SetActive(bool value)
         {
@@ -328,20 +328,20 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
-        internal T GetComponentInChildren<T>(bool includeInactive)
+        internal T FindInChildren<T>(bool includeInactive)
         {
             if (!includeInactive && !gameObject.activeInHierarchy) return default;
             T own = gameObject.GetComponent<T>();
             if (own != null) return own;
             foreach (Transform c in children)
             {
-                T found = c.GetComponentInChildren<T>(includeInactive);
+                T found = c.FindInChildren<T>(includeInactive);
                 if (found != null) return found;
             }
             return default;
         }
 
-        internal T[] GetComponentsInChildren<T>(bool includeInactive)
+        internal T[] FindAllInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(list, includeInactive);

@@ -70,7 +70,7 @@ public class GameRecordTests
     }
 
     [Theory]
-    [InlineData("https://games.example/arcotet/play/current?g=@@@")]
+    [InlineData("https://games.example/play?g=@@@")]
     [InlineData("{\"t\":[[1,2]]")]
     [InlineData("{\"s\":[]}")]
     public void MalformedCodeGivesErrorText(string raw)

@@ -11,7 +11,7 @@ namespace Assets.Scripts.App
         /// <summary>Names the environment variable that holds the game server's base URL.</summary>
         public const string ServerUrlVariable = "ARCON_SERVER_URL";
 
-        private const string SiteUrl = "https://games.example/arcotet/";
+        private const string SiteUrl = "https://games.example/";
 
         /// <summary>The game server's base URL without a trailing slash; empty when none is set.</summary>
         public static string ServerBaseUrl => (Environment.GetEnvironmentVariable(ServerUrlVariable) ?? "").TrimEnd('/');
