@@ -68,6 +68,8 @@ public class StartTests : GameTest
         Assert.Contains("last sound wrong_move", Screen);
         Run("key Delete", "key Return");
         Assert.Contains("last sound cell_deleted", Screen);
+        Run("button SettingsButton", "dropdown BaselessCellsDropdown 0", "button SaveButton", "cell 7 7", "type 4", "key Return");
+        Assert.Contains("last sound unconnected_move", Screen);
         Run("button SettingsButton", "slider BackgroundMusicVolumeSlider 0", "button SaveButton");
         Assert.DoesNotContain("playing background", Screen);
         Run("button SettingsButton", "slider BackgroundMusicVolumeSlider 40", "button SaveButton");
