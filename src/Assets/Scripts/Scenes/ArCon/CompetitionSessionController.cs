@@ -74,7 +74,6 @@ namespace Assets.Scripts.Scenes.ArCon
                 AwardsBarController.ApplyGrantedAward(response?.award_code, response?.award_quantity ?? 0);
                 AwardsBarController.EnsureOn(disp)?.RefreshDisplay();
             }
-            disp.GameControllerSCR?.RefreshGameMessageBar();
             Clear();
             disp.GameControllerSCR?.RefreshGameMessageBar();
         }
@@ -89,7 +88,6 @@ namespace Assets.Scripts.Scenes.ArCon
         private readonly CompetitionSessionController session;
         private GameObject root;
         private RectTransform list;
-        private TextMeshProUGUI titleLabel;
         private Button closeButton;
         private ArConDialogInputScope inputScope;
         private DialogLayoutMetrics metrics;
@@ -143,7 +141,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             for (int i = list.childCount - 1; i >= 0; i--)
                 Object.Destroy(list.GetChild(i).gameObject);
-            titleLabel = ArConUgUiDialogScaffold.CreateTitle(list, "MailboxTitle", HexLocalization.Get("mailbox.title"), metrics);
+            ArConUgUiDialogScaffold.CreateTitle(list, "MailboxTitle", HexLocalization.Get("mailbox.title"), metrics);
             if (CompetitionMailboxService.Items.Count == 0)
                 ArConUgUiDialogScaffold.CreateDimLabel(list, "MailboxEmpty", HexLocalization.Get("mailbox.empty"), metrics);
             foreach (CompetitionMailboxService.MailboxItem item in CompetitionMailboxService.Items)
@@ -153,7 +151,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 label.text = (item.read ? "" : "* ") + item.title + "\n" + item.body;
                 if (!string.IsNullOrEmpty(item.game))
                 {
-                    Button play = ArConUgUiDialogScaffold.CreateActionButton(list, "MailPlay_" + item.id,
+                    ArConUgUiDialogScaffold.CreateActionButton(list, "MailPlay_" + item.id,
                         HexLocalization.Get("mailbox.play"), () => Play(captured), metrics, inputScope);
                 }
                 if (!item.read)

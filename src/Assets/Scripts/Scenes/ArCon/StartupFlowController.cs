@@ -72,7 +72,7 @@ namespace Assets.Scripts.Scenes.ArCon
             {
                 // The panel shows the first-run legal text (with both links) in place of its own body.
                 Coroutine shown = StartCoroutine(agreement.RunUntilResolved());
-                TMP_Text body = transform.Find("AccountAgreementPanel/BodyScroll/Scroll/Viewport/Content/Body")?.GetComponent<TMP_Text>();
+                TMP_Text body = Util.HierarchyUtil.FindByNameInHierarchy(gameObject, "Body")?.GetComponent<TMP_Text>();
                 if (body != null)
                     body.text = Conf.LegalDocumentLoader.BuildFirstRunLegalBody(disp.MyUserConf.MyGameSettings.LanguageCode);
                 yield return shown;
