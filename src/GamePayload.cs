@@ -35,7 +35,9 @@ public class GamePayload
     /// <summary>The game as it is saved for the kind: the task, plus the solution or the state cells.</summary>
     public static GamePayload FromGame(Game game, GameSaveKind kind, int[][] stateCells, string msg)
     {
-        var copy = new Game(game) { msg = GameMessage.Clamp(msg) };
+        // A JSON round trip copies a creator game that has no target yet too.
+        Game copy = Game.FromJson(game.ToJson());
+        copy.msg = GameMessage.Clamp(msg);
         copy.st = stateCells;
         copy.ApplyLoadSaveKind(kind);
         return new GamePayload { Game = copy, Kind = kind };

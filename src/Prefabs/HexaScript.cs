@@ -268,6 +268,8 @@ namespace Prefabs
             this.RendererBg2 = this.transform.Find("Background2").GetComponent<SpriteRenderer>();
             this.MyTextObj = this.transform.Find("Text").GetComponent<TextMeshPro>();
             this.MyTextObj.text = "";
+            // A cell locked on the previous board starts unlocked; play-like modes lock it again.
+            this._isStrictConstructionLocked = false;
             // Assigning the state already calls RefreshMe.
             this.MyState = GetDefaultState();
             RefreshMe();

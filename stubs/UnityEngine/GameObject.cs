@@ -580,6 +580,7 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
+        public static int frameCount => Engine.FrameCount;
         public static float deltaTime => FrameSeconds;
         public static float unscaledDeltaTime => FrameSeconds;
         internal static void Advance() => time += FrameSeconds;

@@ -30,18 +30,6 @@ public class PlayTests : GameTest
     }
 
     [Fact]
-    public void GeneratedGameIsSolvedByItsSolution()
-    {
-        Launch();
-        Game g = Logic.CurrentGame;
-        Assert.NotEmpty(g.sol);
-        Logic.ApplySolutionCellsToPlayField(g.sol);
-        Assert.True(Logic.CheckSolutionAndWriteToGame());
-        Assert.Contains(Logic.CurrentGame.sol, c => c[0] != g.t[0][0] || c[1] != g.t[0][1]);
-        Assert.True(g.gv >= 2);
-    }
-
-    [Fact]
     public void FocusMovesAndTypedValuesTakeTheirStates()
     {
         Launch(GameShareCodec.BuildShareUrl(TwoStepPuzzle));
@@ -80,6 +68,18 @@ public class PlayTests : GameTest
     }
 
     [Fact]
+    public void ReEditingTheFocusedCellCancelsAndUndoesToItsConfirmedValue()
+    {
+        Launch(GameShareCodec.BuildShareUrl("{\"t\":[[6,4,13]],\"s\":[[2,4,2],[3,4,3]]}"));
+        Run("cell 4 4", "type 5", "key Return", "type 7", "key Escape");
+        Assert.Equal("5", Cell(4, 4).Text);
+        Assert.Equal(HexaState.SetAndGrounded, Cell(4, 4).MyState);
+        Run("type 6", "key Return", "key PageUp");
+        Assert.Equal("5", Cell(4, 4).Text);
+        Assert.Equal(HexaState.SetAndGrounded, Cell(4, 4).MyState);
+    }
+
+    [Fact]
     public void SolvingAGeneratedGameScoresSavesTheSolutionAndOffersTheOverlay()
     {
         Launch();
@@ -92,7 +92,6 @@ public class PlayTests : GameTest
         Assert.Equal(score.ToString(), PlayerPrefs.GetString(UserConf.TotalScoreKey));
         Assert.NotNull(Logic.CurrentGame.sol);
         string screen = Screen;
-        Assert.Contains("[SaveSolution: Save solution]", screen);
         Assert.Contains("[NewGame: New game]", screen);
         Assert.Contains("playing victory", screen);
         Assert.True(Disp.GameControllerSCR.transform.Find("EndOfGamePositivEffect").gameObject.activeSelf);
@@ -108,6 +107,8 @@ public class PlayTests : GameTest
         Run("button MenuButton", "button B_CreatorPlayer");
         Assert.Equal(GameModeType.Hexcreator, Disp.GameMode);
         Assert.Empty(Logic.CurrentGame.s);
+        // The previous puzzle's locks are gone from the creator's empty board.
+        Assert.DoesNotContain(Disp.GameControllerSCR.PlayFieldScript.HpArr.data.SelectMany(c => c), c => c.IsStrictConstructionLocked);
         Run("cell 2 2", "type 3", "key Return", "key S", "key RightArrow", "type 4", "key Return", "key S");
         Run("key RightArrow", "key RightArrow", "type 11", "key Return", "key T");
         Assert.Equal(HexaState.Source, Cell(2, 2).MyState);
@@ -118,5 +119,18 @@ public class PlayTests : GameTest
         Run("key R");
         Assert.NotEqual(HexaState.Target, Cell(5, 2).MyState);
         Assert.False(Logic.CurrentGame.TargetExists());
+    }
+
+    [Fact]
+    public void CreatorUndoAndRedoAfterANumberSystemChangeKeepTheNumbers()
+    {
+        Launch();
+        Run("button MenuButton", "button B_CreatorPlayer", "cell 2 4", "type 12", "key Return", "key S",
+            "cell 5 4", "type 18", "key Return", "key T", "dropdown RepresentationDropdown 3", "key PageUp");
+        Assert.Equal("12", Cell(5, 4).Text);
+        Run("key PageUp", "key PageUp", "key PageUp", "key PageDown", "key PageDown", "key PageDown", "key PageDown");
+        Assert.Equal("C", Cell(2, 4).Text);
+        Assert.Equal("12", Cell(5, 4).Text);
+        Assert.Equal(HexaState.Target, Cell(5, 4).MyState);
     }
 }

@@ -91,6 +91,19 @@ public class SavedGamesTests : GameTest
     }
 
     [Fact]
+    public void ACreatorGameWithoutATargetSavesAndCopies()
+    {
+        Launch();
+        Run("button MenuButton", "button B_CreatorPlayer", "cell 2 4", "type 5", "key Return", "key S");
+        SaveAs("draft");
+        Game draft = Load("TetCreator/draft");
+        Assert.Empty(draft.t);
+        Assert.Equal(new[] { new[] { 2, 4, 5 } }, draft.s);
+        Run("button MenuButton", "button B_ManageGames", "button Share");
+        Assert.StartsWith("https://games.example/", GUIUtility.systemCopyBuffer);
+    }
+
+    [Fact]
     public void AShareLinkAtLaunchOpensThatPuzzleWithoutItsSolution()
     {
         var game = Game.FromJson("{\"t\":[[5,4,8]],\"s\":[[2,4,2],[3,4,3]],\"sol\":[[4,4,5]]}");

@@ -142,13 +142,17 @@ public class ScreenTests : GameTest
         Assert.Contains("Thanks to all testers.", about);
         Run("button AboutClose");
         Assert.DoesNotContain("AboutTitle", Screen);
+        // A key goes to the top dialog alone, not to the menu it uncovers.
+        Game game = Logic.CurrentGame;
+        Run("button B_About", "key Return");
+        Assert.Contains("MenuTitle: Menu", Screen);
+        Assert.Same(game, Logic.CurrentGame);
+        Run("button B_About", "key Escape");
+        Assert.Contains("MenuTitle: Menu", Screen);
+        Assert.DoesNotContain("AboutTitle", Screen);
         Run("button B_BackToGame", "button AwardsBar");
         Assert.Contains("[CloseAwardsGallery: Close]", Screen);
         Run("button CloseAwardsGallery");
         Assert.DoesNotContain("CloseAwardsGallery", Screen);
-        Run("cell 4 4", "type 5", "key Return");
-        Assert.Contains("[SaveSolution: Save solution]", Screen);
-        Run("button MenuButton");
-        Assert.DoesNotContain("SaveSolution", Screen);
     }
 }

@@ -18,6 +18,8 @@ namespace Assets.Scripts.Scenes.ArCon
         public bool OldGrounded;
         public bool NewGrounded;
         public List<CellChange> Changes = new List<CellChange>();
+        /// <summary>The number system the move's texts are written in.</summary>
+        public NumberRepresentation.Spec Representation = NumberRepresentation.Active;
 
         public class CellChange
         {
@@ -38,6 +40,24 @@ namespace Assets.Scripts.Scenes.ArCon
             OldGrounded = other.OldGrounded;
             NewGrounded = other.NewGrounded;
             Changes = other.Changes;
+            Representation = other.Representation;
+        }
+
+        /// <summary>Writes the move's texts in the number system shown now, which may have changed since.</summary>
+        public void ToActiveRepresentation()
+        {
+            NumberRepresentation.Spec from = Representation, to = NumberRepresentation.Active;
+            if (from == to)
+                return;
+            string Convert(string text) => from.TryParse(text, out int value) ? to.Format(value) : text;
+            OldValue = Convert(OldValue);
+            NewValue = Convert(NewValue);
+            foreach (CellChange c in Changes)
+            {
+                c.OldText = Convert(c.OldText);
+                c.NewText = Convert(c.NewText);
+            }
+            Representation = to;
         }
     }
 
@@ -137,6 +157,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             LastMutationWasUndoRedo = true;
             lastMutationWasUndo = undo;
+            ev.ToActiveRepresentation();
             CurrentGameEvent.CopyFrom(ev);
             ApplyGroup(ev, undo);
             fired = true;
@@ -183,6 +204,7 @@ namespace Assets.Scripts.Scenes.ArCon
             GameEvent ev = LastInEffect;
             if (ev == null || cell == null)
                 return;
+            ev.ToActiveRepresentation();
             ev.Changes.Add(new GameEvent.CellChange
             {
                 Cell = cell,
@@ -201,6 +223,7 @@ namespace Assets.Scripts.Scenes.ArCon
             GameEvent ev = LastInEffect;
             if (ev?.PlayFieldObj == null)
                 return;
+            ev.ToActiveRepresentation();
             ev.NewValue = ev.PlayFieldObj.Text;
             ev.NewState = ev.PlayFieldObj.MyState;
             ev.NewGrounded = ev.PlayFieldObj.IsGrounded;

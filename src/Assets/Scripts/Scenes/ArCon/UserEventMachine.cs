@@ -312,6 +312,7 @@ namespace Assets.Scripts.Scenes.ArCon
                         // Read-only cells can be cleared only in the Hexcreator editor.
                         if (CanEditFocusedPlayFieldCell() && (!focusedPfCell.IsReadOnly() || gCtr.Disp.GameMode == GameModeType.Hexcreator))
                         {
+                            TakeFocusedCellAsOld();
                             focusedPfCell.Text = "";
                             focusedPfCell.MyState = HexaState.Changing;
                             // The first keystroke replaces the text instead of appending to it and
@@ -329,6 +330,7 @@ namespace Assets.Scripts.Scenes.ArCon
                             && !ShouldIgnoreDigitInput(ue.ClickedCell)
                             && (!ClickedMinus(ue.ClickedCell) || gset.AllowsNegativeInput()))
                         {
+                            TakeFocusedCellAsOld();
                             focusedPfCell.Text = ue.ClickedCell.Text;
                             focusedPfCell.MyState = HexaState.Changing;
                             currentStateOfMachine = UEM_STATE.CHANGING;
@@ -400,7 +402,7 @@ namespace Assets.Scripts.Scenes.ArCon
                         if (CanEditFocusedPlayFieldCell())
                         {
                             // Clicking another play-field cell commits the normalised text, fires
-                            // it against the text and state saved at focus time, then moves focus.
+                            // it against the text and state saved when the edit began, then moves focus.
                             focusedPfCell.Text = correctTextForCommit(focusedPfCell.Text, gset.AllowsNegativeInput());
                             gevCtr.FireNewEvent(focusedPfCell, focusedPfCellOldText, focusedPfCellOldState);
                             DoFocusPlayFieldCell(ue.ClickedPfCell);
@@ -423,8 +425,8 @@ namespace Assets.Scripts.Scenes.ArCon
                                 LeaveChangingState();
                             }
                         }
-                        // Cancelling restores the text and state from focus time and fires no
-                        // event.
+                        // Cancelling restores the text and state from the start of the edit and
+                        // fires no event.
                         if (ClickedUndo(ue.ClickedCell) || ClickedEscape(ue.ClickedCell))
                         {
                             if (CanEditFocusedPlayFieldCell())
@@ -510,6 +512,13 @@ namespace Assets.Scripts.Scenes.ArCon
             focusedPfCell.Text = correctTextForCommit(focusedPfCell.Text, gset.AllowsNegativeInput());
             gCtr.MyGameEventContainer.FireNewEvent(focusedPfCell, focusedPfCellOldText, focusedPfCellOldState);
             LeaveChangingState();
+        }
+
+        /// <summary>The cell as it stands before an edit begins (a confirm may have kept the focus).</summary>
+        private void TakeFocusedCellAsOld()
+        {
+            focusedPfCellOldText = focusedPfCell.Text;
+            focusedPfCellOldState = focusedPfCell.MyState;
         }
 
         private void LeaveChangingState()

@@ -53,24 +53,33 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
 
         private void Update()
         {
-            if (ArConDialogInputHub.Top != this)
+            // A key press is handled once: not again by the dialog that a handled key uncovers,
+            // nor by a dialog opened in the same frame.
+            if (ArConDialogInputHub.Top != this || ArConDialogInputHub.KeysTakenFrame == Time.frameCount)
                 return;
+            if (HandleKeys())
+                ArConDialogInputHub.KeysTakenFrame = Time.frameCount;
+        }
+
+        private bool HandleKeys()
+        {
             if (Input.GetKeyDown(KeyCode.Escape))
             {
                 cancelAction?.Invoke();
-                return;
+                return true;
             }
             foreach (KeyCode key in new[] { KeyCode.UpArrow, KeyCode.DownArrow, KeyCode.LeftArrow, KeyCode.RightArrow })
             {
                 if (!Input.GetKeyDown(key))
                     continue;
-                if (directionalKeyHandler != null && directionalKeyHandler(key))
-                    return;
-                MoveFocus(key == KeyCode.UpArrow || key == KeyCode.LeftArrow ? -1 : 1);
-                return;
+                if (directionalKeyHandler == null || !directionalKeyHandler(key))
+                    MoveFocus(key == KeyCode.UpArrow || key == KeyCode.LeftArrow ? -1 : 1);
+                return true;
             }
-            if (Input.GetKeyDown(KeyCode.Return))
-                Press(Focused);
+            if (!Input.GetKeyDown(KeyCode.Return))
+                return false;
+            Press(Focused);
+            return true;
         }
 
         private void MoveFocus(int step)
@@ -116,8 +125,12 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
         /// <summary>True while a dialog takes the keys, so the board gets no input.</summary>
         public static bool HasActiveScope => Top != null;
 
+        /// <summary>The frame whose key press a dialog has taken, or in which a dialog opened.</summary>
+        internal static int KeysTakenFrame = -1;
+
         internal static void Push(ArConDialogInputScope scope)
         {
+            KeysTakenFrame = Time.frameCount;
             scopes.Remove(scope);
             scopes.Add(scope);
         }
