@@ -31,6 +31,7 @@ public abstract class GameTest : IDisposable
         HexLocalization.ResetForTests();
         LegalDocumentLoader.ResetCacheForTests();
         Assets.Scripts.App.CompetitionMailboxService.Items.Clear();
+        AwardsBarController.ClearCachedEntriesForTests();
         UserConf.Instance.MyUserGames = new StringStore();
     }
 
@@ -51,6 +52,8 @@ public abstract class GameTest : IDisposable
         PlayerPrefs.Reload();
         AuthSession.ResetInMemoryForTests();
         GServerConnectivityService.ResetForTests();
+        Assets.Scripts.App.CompetitionMailboxService.Items.Clear();
+        AwardsBarController.ClearCachedEntriesForTests();
         UserConf.Instance.MyUserGames = new StringStore();
         return Launch(url, agree: false);
     }

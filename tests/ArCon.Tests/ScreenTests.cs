@@ -88,6 +88,8 @@ public class ScreenTests : GameTest
         Assert.Equal("Zurück", Disp.GameControllerSCR.ChoiceFieldScript.HpArr.GetObj(4, 2).Text);
         Run("button SaveButton", "button MenuButton");
         Assert.Contains("[B_NewGame: Neues Spiel]", Screen);
+        Run("button LoginProfileButton");
+        Assert.Contains("StayLoggedIn: Angemeldet bleiben", Screen);
         Run("button SettingsButton", "dropdown LanguageDropdown 0", "button CancelButton");
         Assert.Equal("de", HexLocalization.CurrentLanguageCode);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -17,6 +18,8 @@ public class ServerTests : GameTest
     private static readonly HttpClient Http = new HttpClient();
     private readonly int port;
     private Process server;
+    /// <summary>The requests the server answered, as it logs them.</summary>
+    private readonly ConcurrentQueue<string> log = new ConcurrentQueue<string>();
 
     public ServerTests()
     {
@@ -39,7 +42,7 @@ public class ServerTests : GameTest
             RedirectStandardOutput = true,
             RedirectStandardError = true
         });
-        server.OutputDataReceived += (_, e) => { };
+        server.OutputDataReceived += (_, e) => { if (e.Data != null) log.Enqueue(e.Data); };
         server.ErrorDataReceived += (_, e) => { };
         server.BeginOutputReadLine();
         server.BeginErrorReadLine();
@@ -86,6 +89,28 @@ public class ServerTests : GameTest
 
     private void Online() => RunUntil(() => GServerConnectivityService.IsOnline);
 
+    /// <summary>Points the game at a closed loopback port (offline) or back at the server.</summary>
+    private void ServerReachable(bool reachable)
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        int closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        Environment.SetEnvironmentVariable("ARCON_SERVER_URL", reachable ? Url("") : "http://127.0.0.1:" + closedPort);
+    }
+
+    /// <summary>A new launch while the server is unreachable, in the kept user's offline session, at another level.</summary>
+    private void ChangeLevelInAnOfflineSession(int levelIndex)
+    {
+        ServerReachable(false);
+        Relaunch();
+        Run("button LoginProfileButton", "button OfflineButton", "button CloseButton",
+            "button SettingsButton", "dropdown GameLevelDropdown " + levelIndex, "button SaveButton");
+        Assert.True(UserOfflinePrefsCache.HasPendingChanges(AuthSession.Instance.CurrentUser.id));
+        ServerReachable(true);
+        RunUntil(() => Screen.Contains("[SyncUpload:"), 12000);
+    }
+
     public override void Dispose()
     {
         base.Dispose();
@@ -116,7 +141,20 @@ public class ServerTests : GameTest
     }
 
     [Fact]
-    public void SolvingOnlineArchivesTheGameAndSendsTheAnonymousScore()
+    public void RegisteringOnTheAccountScreenCreatesTheAccountAndLogoutClearsTheWelcome()
+    {
+        Launch();
+        Online();
+        Run("button LoginProfileButton", "field UserNameField uma", "field PasswordField pw1", "button RegisterButton");
+        RunUntil(() => AuthSession.Instance.IsLoggedIn);
+        Assert.Contains("Message: Welcome, uma!", Screen);
+        Assert.NotNull(Call(HttpMethod.Post, "/auth/login", new { username = "uma", password = "pw1" }));
+        Run("button LogoutButton");
+        Assert.DoesNotContain("Welcome", Screen);
+    }
+
+    [Fact]
+    public void SolvingOnlineArchivesTheGameSendsTheAnonymousScoreAndEarnsAnAward()
     {
         Launch();
         Online();
@@ -130,37 +168,27 @@ public class ServerTests : GameTest
         JToken record = Call(HttpMethod.Get, "/games/archive/" + id);
         Assert.Equal(1, (int)record["solves"]);
         Assert.Equal(JToken.FromObject(g.t), record["task"]["t"]);
-        long score = Disp.MyUserConf.MyGameSettings.TotalScore;
-        Assert.True(score > 0);
+        Assert.True(Disp.MyUserConf.MyGameSettings.TotalScore > 0);
         string uid = AnonymousUserService.EnsureInstallationId();
-        RunUntil(() => Call(HttpMethod.Put, "/anonymous/" + uid + "/score", new { total_score = -1 }) != null);
-    }
+        RunUntil(() => log.Contains("PUT /anonymous/" + uid + "/score -> 200"));
 
-    [Fact]
-    public void AwardsBarAndGalleryShowTheServersCollectibles()
-    {
-        string token = Register("bea");
-        Call(HttpMethod.Post, "/games/archive/solve", new { game_id = "x1", task = new { t = new int[0][], s = new int[0][] }, solution_value = 3 }, token);
-        Call(HttpMethod.Post, "/games/archive/solve", new { game_id = "x2", task = new { t = new int[0][], s = new int[0][] }, solution_value = 3 }, token);
-        Launch();
-        Online();
-        LogIn("bea");
-        Run("button CloseButton");
+        Run("button MenuButton", "button B_NewGame");
         RunUntil(() => AwardsBarController.CachedEntries.Any(e => e.code == "solver"));
-        Assert.Equal(2, AwardsBarController.CachedEntries.Single(e => e.code == "solver").quantity);
         Run("button AwardsBar");
-        Assert.Contains("Solver  x2", Screen);
+        Assert.Contains("Solver  x1", Screen);
     }
 
     [Fact]
-    public void MailboxShowsUnreadItemsAndACompetitionGameReportsItsSolve()
+    public void AKeptSessionFetchesMailboxAndAwardsAtStartAndACompetitionGameReportsItsSolve()
     {
-        Register("cid");
-        Call(HttpMethod.Post, "/admin/mailbox", new { title = "Cup 1", body = "Solve it fast", game = "{\"t\":[[5,4,8]],\"s\":[[2,4,2],[3,4,3]]}" });
+        string token = Register("cid");
         Launch();
         Online();
         LogIn("cid");
         Run("button CloseButton");
+        Call(HttpMethod.Post, "/admin/mailbox", new { title = "Cup 1", body = "Solve it fast", game = "{\"t\":[[5,4,8]],\"s\":[[2,4,2],[3,4,3]]}" });
+
+        Relaunch();
         RunUntil(() => Screen.Contains("[MailboxButton: ] icon full_mailbox"));
         Run("button MailboxButton");
         RunUntil(() => Screen.Contains("[MailPlay_1: Play]"));
@@ -170,32 +198,34 @@ public class ServerTests : GameTest
         Assert.Contains("Competition: Cup 1", Screen);
         Run("cell 4 4", "type 5", "key Return");
         RunUntil(() => !Disp.CompetitionSessionSCR.IsActive);
+        Assert.DoesNotContain("Competition: Cup 1", Screen);
         Assert.Contains(AwardsBarController.CachedEntries, e => e.code == "competition");
-        RunUntil(() => ((JArray)Call(HttpMethod.Get, "/competition/mailbox", token: Register("dan")))[0]["read"] != null);
+        RunUntil(() => (bool)Call(HttpMethod.Get, "/competition/mailbox", token: token)[0]["read"]);
+
+        Relaunch();
+        RunUntil(() => AwardsBarController.CachedEntries.Any(e => e.code == "competition"));
     }
 
     [Fact]
-    public void StoppingTheServerGoesOfflineAndReconnectingPromptsToSyncOfflineChanges()
+    public void ChangesMadeOfflineAreUploadedOrGiveWayToTheAccountsAfterTheReconnect()
     {
-        Register("eve");
+        string token = Register("eve");
         Launch();
         Online();
         LogIn("eve");
         Run("button CloseButton");
-        StopServer();
-        RunUntil(() => !GServerConnectivityService.IsOnline);
+        ServerReachable(false);
+        RunUntil(() => !GServerConnectivityService.IsOnline, 12000);
         Assert.Contains("OnlineStatusIcon icon offline", Screen);
 
-        Relaunch();
-        Run("button LoginProfileButton", "button OfflineButton", "button CloseButton");
-        Assert.True(AuthSession.Instance.IsOfflineSession);
-        Run("button SettingsButton", "dropdown GameLevelDropdown 4", "button SaveButton");
-        Assert.True(UserOfflinePrefsCache.HasPendingChanges(AuthSession.Instance.CurrentUser.id));
-
-        StartServer();
-        RunUntil(() => Screen.Contains("[SyncUpload:"));
+        ChangeLevelInAnOfflineSession(4);
         Assert.Contains("changed settings or games while offline", Screen);
+        Run("button SyncUpload");
+        RunUntil(() => Call(HttpMethod.Get, "/users/me/prefs", token: token)["settings"] != null);
+        Assert.Equal(5, (int)JObject.Parse((string)Call(HttpMethod.Get, "/users/me/prefs", token: token)["settings"])["CurrentGameLevel"]);
+
+        ChangeLevelInAnOfflineSession(1);
         Run("button SyncKeepServer");
-        RunUntil(() => !Screen.Contains("SyncUpload"));
+        RunUntil(() => Disp.MyUserConf.MyGameSettings.CurrentGameLevel == 5);
     }
 }

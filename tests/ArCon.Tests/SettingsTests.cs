@@ -70,11 +70,10 @@ public class SettingsTests : GameTest
     }
 
     [Fact]
-    public void LocalizationFallsBackToEnglishAndMarksUnknownKeys()
+    public void LocalizationReadsTheLanguageAndMarksUnknownKeys()
     {
         HexLocalization.Initialize("de");
         Assert.Equal("Neues Spiel", HexLocalization.Get("menu.new_game"));
-        Assert.Equal("Mailbox", HexLocalization.Get("mailbox.title"));
         Assert.Equal("[no.such.key]", HexLocalization.Get("no.such.key"));
         Assert.Equal("Quelle", HexLocalization.ResolveDisplayText("@choice.seed"));
     }

@@ -95,6 +95,9 @@ namespace Assets.Scripts.App
         /// <summary>Fetches the mailbox when online and someone is logged in or anonymous; done tells whether it did.</summary>
         public static IEnumerator RefreshRoutine(Action<bool> done)
         {
+            // At startup the server's first answer is awaited, so the refreshes after this one see it too.
+            while (GServerConnectivityService.IsFirstAnswerPending)
+                yield return null;
             if (!GServerConnectivityService.IsOnline || (!AuthSession.Instance.IsLoggedIn && !AnonymousUserService.IsAnonymousActive()))
             {
                 done?.Invoke(false);

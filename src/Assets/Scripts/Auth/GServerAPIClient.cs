@@ -97,6 +97,8 @@ namespace Assets.Scripts.Auth
         public const float ProbeIntervalSeconds = 5f;
 
         public static bool IsOnline { get; private set; }
+        /// <summary>True while the first probe has not been answered yet.</summary>
+        public static bool IsFirstAnswerPending => probing && !known;
         public static event Action<bool> OnlineStateChanged;
 
         private static MonoBehaviour host;

@@ -51,6 +51,7 @@ namespace Assets.Scripts.Scenes.ArCon
         public void Clear()
         {
             item = null;
+            GameMessageBarController.EnsureOn(disp)?.SetCompetitionStatus(null);
         }
 
         public string FormatStatusLine()

@@ -162,6 +162,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             AuthSession.Instance.Clear();
             AnonymousUserService.SetActive(false);
+            messageLabel.text = "";
             disp.RestoreLocalSnapshotAndApplyLanguage();
             AfterAccountChange();
         }
