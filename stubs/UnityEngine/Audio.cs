@@ -17,19 +17,13 @@ namespace UnityEngine
         public float volume = 1f;
         public bool loop;
         public bool playOnAwake = true;
-        public bool mute;
-        public float pitch = 1f;
         public bool isPlaying { get; private set; }
-        /// <summary>The last clip started by PlayOneShot, and its volume.</summary>
+        /// <summary>The last clip started by PlayOneShot.</summary>
         public AudioClip lastOneShot;
-        public float lastOneShotVolume;
 
         public void Play() { isPlaying = clip != null; }
         public void Stop() { isPlaying = false; }
-        public void Pause() { isPlaying = false; }
-        public void UnPause() { isPlaying = clip != null; }
-        public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
-        public void PlayOneShot(AudioClip c, float volumeScale) { lastOneShot = c; lastOneShotVolume = volumeScale * volume; }
+        public void PlayOneShot(AudioClip c, float volumeScale) { lastOneShot = c; }
     }
 
     public class GraphicsBuffer { }

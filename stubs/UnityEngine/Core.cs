@@ -8,15 +8,12 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static bool Quiet = Environment.GetEnvironmentVariable("UNITY_STANDIN_QUIET") == "1";
-        public static void Log(object message) { if (!Quiet) Console.Error.WriteLine(message); }
-        public static void LogWarning(object message) { if (!Quiet) Console.Error.WriteLine("WARN " + message); }
-        public static void LogError(object message) { Console.Error.WriteLine("ERROR " + message); }
+        public static void Log(object message) { Console.Error.WriteLine(message); }
+        public static void LogWarning(object message) { Console.Error.WriteLine("WARN " + message); }
     }
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
@@ -26,11 +23,6 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
-        public static int FloorToInt(float v) => (int)Math.Floor(v);
-        public static int CeilToInt(float v) => (int)Math.Ceiling(v);
-        public static float Abs(float v) => Math.Abs(v);
-        public static float Sqrt(float v) => (float)Math.Sqrt(v);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
     /// <summary>Text resources read from the game's Assets/Resources folder (copied beside the build).</summary>
@@ -106,7 +98,6 @@ namespace UnityEngine
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) { Values.Remove(key); }
-        public static void DeleteAll() { Values.Clear(); }
         public static string GetString(string key, string def = "") => Values.TryGetValue(key, out string v) ? v : def;
         public static void SetString(string key, string value) { Values[key] = value; }
         public static int GetInt(string key, int def = 0) => Values.TryGetValue(key, out string v) && int.TryParse(v, out int i) ? i : def;
@@ -137,8 +128,6 @@ namespace UnityEngine
         public static System.Random Source = int.TryParse(Environment.GetEnvironmentVariable("UNITY_RANDOM_SEED"), out int seed)
             ? new System.Random(seed) : new System.Random();
         public static int Range(int min, int maxExclusive) => Source.Next(min, maxExclusive);
-        public static float Range(float min, float max) => min + (float)Source.NextDouble() * (max - min);
-        public static float value => (float)Source.NextDouble();
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -73,12 +73,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.FindInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.FindAllInChildren<T>(includeInactive);
@@ -179,19 +173,9 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
 
         /// <summary>A copy of the component as Instantiate makes it: a fresh instance with the serialised fields.</summary>
         internal virtual Component CloneComponent()
@@ -243,7 +227,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition;
         public Vector3 localScale = Vector3.one;
-        public Quaternion localRotation = Quaternion.identity;
 
         internal void TakeOver(Transform old)
         {
@@ -307,24 +290,12 @@ namespace UnityEngine
             return current;
         }
 
-        public bool IsChildOf(Transform other)
-        {
-            for (Transform t = this; t != null; t = t.parentTransform)
-                if (t == other) return true;
-            return false;
-        }
-
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
+        public void SetAsLastSibling()
         {
             if (parentTransform == null) return;
             parentTransform.children.Remove(this);
-            parentTransform.children.Insert(Math.Max(0, Math.Min(index, parentTransform.children.Count)), this);
+            parentTransform.children.Add(this);
         }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
@@ -360,7 +331,6 @@ namespace UnityEngine
             var copy = (Transform)Activator.CreateInstance(GetType(), true);
             copy.localPosition = localPosition;
             copy.localScale = localScale;
-            copy.localRotation = localRotation;
             if (this is RectTransform rt) ((RectTransform)copy).CopyRect(rt);
             return copy;
         }
@@ -387,8 +357,6 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSecondsRealtime(float seconds) { this.seconds = seconds; }
     }
-
-    public class WaitForEndOfFrame : YieldInstruction { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -445,18 +413,10 @@ namespace UnityEngine
             coroutines.Remove(co);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in coroutines.ToArray())
-                if (co.stack.Contains(routine)) StopCoroutine(co);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in coroutines.ToArray()) StopCoroutine(co);
         }
-
-        public void Invoke(string methodName, float time) => Engine.Call(this, methodName);
     }
 
     /// <summary>The stand-in's player loop: runs Start, Update, LateUpdate and coroutines frame by frame.</summary>
@@ -529,7 +489,6 @@ namespace UnityEngine
             {
                 case float until: return Time.time >= until;
                 case Coroutine inner: return inner.done;
-                case Func<bool> cond: return cond();
                 default: return true;
             }
         }
@@ -552,7 +511,6 @@ namespace UnityEngine
                 }
                 co.waitingFor = y is WaitForSeconds w ? Time.time + w.seconds
                     : y is WaitForSecondsRealtime wr ? Time.time + wr.seconds
-                    : y is CustomYieldInstruction cy ? (Func<bool>)(() => !cy.keepWaiting)
                     : y;
                 return;
             }
@@ -561,28 +519,13 @@ namespace UnityEngine
         }
     }
 
-    public abstract class CustomYieldInstruction
-    {
-        public abstract bool keepWaiting { get; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
     public static class Time
     {
         /// <summary>Seconds a frame takes on the stand-in clock.</summary>
         public const float FrameSeconds = 1f / 30f;
         public static float time { get; private set; }
-        public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
         public static int frameCount => Engine.FrameCount;
         public static float deltaTime => FrameSeconds;
-        public static float unscaledDeltaTime => FrameSeconds;
         internal static void Advance() => time += FrameSeconds;
         internal static void Reset() => time = 0;
     }

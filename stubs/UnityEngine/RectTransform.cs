@@ -52,16 +52,6 @@ namespace UnityEngine
             else sizeDelta.y = size - (anchorMax.y - anchorMin.y) * ps.y;
         }
 
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            Vector3 p = position;
-            corners[0] = new Vector3(p.x + r.xMin, p.y + r.yMin);
-            corners[1] = new Vector3(p.x + r.xMin, p.y + r.yMax);
-            corners[2] = new Vector3(p.x + r.xMax, p.y + r.yMax);
-            corners[3] = new Vector3(p.x + r.xMax, p.y + r.yMin);
-        }
-
         internal void CopyRect(RectTransform o)
         {
             anchorMin = o.anchorMin;

@@ -4,14 +4,10 @@ using UnityEngine;
 
 namespace UnityEngine
 {
-    public class Renderer : Component
+    public class SpriteRenderer : Component
     {
         public bool enabled = true;
         public int sortingOrder;
-    }
-
-    public class SpriteRenderer : Renderer
-    {
         public Color color = Color.white;
         public Sprite sprite;
     }

@@ -17,7 +17,6 @@ namespace TMPro
 
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
-    public enum VertexGradient { }
 
     public class TMP_FontAsset : UnityEngine.Object { }
 
@@ -35,15 +34,11 @@ namespace TMPro
         public FontStyles fontStyle;
         public TextAlignmentOptions alignment;
         public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
-        public bool enableWordWrapping = true;
         public TextOverflowModes overflowMode;
         public TMP_FontAsset font;
         public Material fontSharedMaterial;
         public Vector4 margin;
-        public bool richText = true;
-        public float characterSpacing, lineSpacing;
         public Color faceColor = Color.white;
-        public int maxVisibleLines = 99999;
 
         /// <summary>A rough size: about half the font size a character, one font size a line.</summary>
         public float preferredWidth
@@ -57,10 +52,7 @@ namespace TMPro
         }
 
         public float preferredHeight => (text ?? "").Split('\n').Length * fontSize * 1.2f;
-        public Vector2 GetPreferredValues(string t) => new Vector2((t ?? "").Length * fontSize * 0.5f, fontSize * 1.2f);
-        public Vector2 GetPreferredValues(string t, float width, float height) => GetPreferredValues(t);
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
-        public void SetText(string t) { text = t; }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -112,32 +104,24 @@ namespace TMPro
     {
         public class SubmitEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
-        public class SelectionEvent : UnityEvent<string> { }
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public enum CharacterValidation { None, Digit, Integer, Decimal, Alphanumeric, Name, Regex, EmailAddress, CustomValidator }
 
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public SubmitEvent onEndEdit = new SubmitEvent();
-        public SubmitEvent onSubmit = new SubmitEvent();
-        public SelectionEvent onSelect = new SelectionEvent();
-        public SelectionEvent onDeselect = new SelectionEvent();
         public OnValidateInput onValidateInput;
         public TMP_Text textComponent;
         public Graphic placeholder;
         public RectTransform textViewport;
         public ContentType contentType;
         public LineType lineType;
-        public CharacterValidation characterValidation;
         public int characterLimit;
-        public bool readOnly;
         public bool resetOnDeActivation = true;
         public bool customCaretColor;
         public float caretBlinkRate = 0.85f;
         public float caretWidth = 1;
         public Color caretColor, selectionColor;
-        public TMP_FontAsset fontAsset;
         public float pointSize = 36;
         public bool isFocused { get; private set; }
         string textValue = "";
@@ -167,12 +151,9 @@ namespace TMPro
             DeactivateInputField();
         }
 
-        public void ActivateInputField() { if (!isFocused) { isFocused = true; onSelect.Invoke(textValue); } }
+        public void ActivateInputField() { isFocused = true; }
         public void ReleaseSelection() { }
         public void DeactivateInputField(bool clearSelection) => DeactivateInputField();
-        public void DeactivateInputField() { if (isFocused) { isFocused = false; onEndEdit.Invoke(textValue); onDeselect.Invoke(textValue); } }
-        public void ForceLabelUpdate() { }
-        public void MoveTextEnd(bool shift) { }
-        public override void Select() { base.Select(); ActivateInputField(); }
+        public void DeactivateInputField() { if (isFocused) { isFocused = false; onEndEdit.Invoke(textValue); } }
     }
 }

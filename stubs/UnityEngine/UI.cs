@@ -13,7 +13,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction a) => listeners.Add(a);
-        public void RemoveListener(UnityAction a) => listeners.Remove(a);
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
     }
@@ -22,7 +21,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> a) => listeners.Add(a);
-        public void RemoveListener(UnityAction<T0> a) => listeners.Remove(a);
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T0 arg) { foreach (var l in listeners.ToArray()) l(arg); }
     }
@@ -30,29 +28,12 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class BaseEventData { }
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public Vector2 position;
-        public int clickCount = 1;
     }
     public interface IEventSystemHandler { }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
-
-    public class EventSystem : MonoBehaviour
-    {
-        public static EventSystem current;
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject go) { currentSelectedGameObject = go; }
-    }
 
     public class UIBehaviour : MonoBehaviour { }
 }
@@ -66,21 +47,12 @@ namespace UnityEngine
         public RenderMode renderMode;
         public int sortingOrder;
         public bool overrideSorting;
-        public float scaleFactor = 1f;
-        public Camera worldCamera;
         public static void ForceUpdateCanvases() { }
     }
 
     public class CanvasRenderer : Component { }
 
     public class Material : Object { }
-
-    public class CanvasGroup : Behaviour
-    {
-        public float alpha = 1f;
-        public bool interactable = true;
-        public bool blocksRaycasts = true;
-    }
 
     public class Camera : Behaviour
     {
@@ -102,16 +74,6 @@ namespace UnityEngine
             float pixelsPerUnit = Screen.height / (2f * orthographicSize);
             Vector3 c = transform.position;
             return new Vector3(Screen.width / 2f + (w.x - c.x) * pixelsPerUnit, Screen.height / 2f + (w.y - c.y) * pixelsPerUnit, w.z);
-        }
-    }
-
-    public static class RectTransformUtility
-    {
-        public static bool RectangleContainsScreenPoint(RectTransform rt, Vector2 screenPoint, Camera cam = null)
-        {
-            var corners = new Vector3[4];
-            rt.GetWorldCorners(corners);
-            return screenPoint.x >= corners[0].x && screenPoint.x <= corners[2].x && screenPoint.y >= corners[0].y && screenPoint.y <= corners[2].y;
         }
     }
 
@@ -142,31 +104,17 @@ namespace UnityEngine.UI
         public Type type;
         public bool preserveAspect;
         public bool useSpriteMesh;
-        public float fillAmount = 1f;
     }
 
-    public class RawImage : MaskableGraphic { public Texture2D texture; }
-
-    public class Text : MaskableGraphic { public string text = ""; public int fontSize = 14; }
-
-    public class Mask : UIBehaviour { public bool showMaskGraphic = true; }
     public class RectMask2D : UIBehaviour { }
-
-    public struct Navigation
-    {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
-        public Mode mode;
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
-    }
 
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white,
-            selectedColor = Color.white, disabledColor = Color.gray, colorMultiplier = 1, fadeDuration = 0.1f
+            selectedColor = Color.white, disabledColor = Color.gray
         };
     }
 
@@ -177,10 +125,8 @@ namespace UnityEngine.UI
         public bool interactable = true;
         public Graphic targetGraphic;
         public ColorBlock colors = ColorBlock.defaultColorBlock;
-        public Navigation navigation = Navigation.defaultNavigation;
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public bool IsInteractable() => interactable && isActiveAndEnabled;
-        public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -192,7 +138,6 @@ namespace UnityEngine.UI
 
     public class ToggleGroup : UIBehaviour
     {
-        public bool allowSwitchOff;
         internal readonly List<Toggle> toggles = new List<Toggle>();
     }
 
@@ -216,7 +161,7 @@ namespace UnityEngine.UI
         void Set(bool value, bool notify)
         {
             if (isOnValue == value) return;
-            if (!value && groupValue != null && !groupValue.allowSwitchOff && notify && groupValue.toggles.TrueForAll(t => t == this || !t.isOn)) return;
+            if (!value && groupValue != null && notify && groupValue.toggles.TrueForAll(t => t == this || !t.isOn)) return;
             isOnValue = value;
             if (value && groupValue != null)
                 foreach (Toggle t in groupValue.toggles.ToArray())
@@ -234,9 +179,6 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged = new SliderEvent();
         public float minValue, maxValue = 1;
         public bool wholeNumbers;
-        public RectTransform fillRect, handleRect;
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-        public Direction direction;
         float valueField;
         public float value { get => valueField; set => Set(value, true); }
         public void SetValueWithoutNotify(float v) => Set(v, false);
@@ -250,8 +192,6 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Scrollbar : Selectable { public float value; }
-
     public class ScrollRect : UIBehaviour
     {
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -262,16 +202,13 @@ namespace UnityEngine.UI
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public MovementType movementType = MovementType.Elastic;
         public bool inertia = true;
-        public Scrollbar verticalScrollbar, horizontalScrollbar;
         public ScrollRectEvent onValueChanged = new ScrollRectEvent();
         public Vector2 velocity;
-        public void StopMovement() { velocity = Vector2.zero; }
     }
 
     public class LayoutElement : UIBehaviour
     {
         public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
-        public bool ignoreLayout;
     }
 
     public abstract class LayoutGroup : UIBehaviour
@@ -285,25 +222,15 @@ namespace UnityEngine.UI
         public float spacing;
         public bool childForceExpandWidth = true, childForceExpandHeight = true;
         public bool childControlWidth, childControlHeight;
-        public bool childScaleWidth, childScaleHeight;
-        public bool reverseArrangement;
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
-    public class GridLayoutGroup : LayoutGroup
-    {
-        public Vector2 cellSize, spacing;
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
-        public Constraint constraint;
-        public int constraintCount;
-    }
-
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit, verticalFit;
+        public FitMode verticalFit;
     }
 
     public class CanvasScaler : UIBehaviour
@@ -312,8 +239,6 @@ namespace UnityEngine.UI
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new Vector2(800, 600);
         public float matchWidthOrHeight;
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
-        public ScreenMatchMode screenMatchMode;
     }
 
     public class GraphicRaycaster : UIBehaviour { }
@@ -321,11 +246,9 @@ namespace UnityEngine.UI
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform rt) { }
-        public static void MarkLayoutForRebuild(RectTransform rt) { }
     }
 
     public class Outline : UIBehaviour { public Color effectColor; public Vector2 effectDistance; }
-    public class Shadow : UIBehaviour { public Color effectColor; public Vector2 effectDistance; }
 }
 
 namespace UnityEngine

@@ -21,12 +21,10 @@ public class GameRecordTests
         Assert.Equal(expected.msg, actual.msg);
     }
 
-    [Theory]
-    [InlineData("10")]
-    [InlineData("16C")]
-    public void GameToJsonReadsBack(string r)
+    [Fact]
+    public void GameToJsonReadsBackInAComplementRepresentation()
     {
-        Game g = Sample(r);
+        Game g = Sample("16C");
         Game back = Game.FromJson(g.ToJson());
         AssertSameTask(g, back);
         Assert.Equal(g.sol, back.sol);

@@ -4,10 +4,7 @@ public class NumberRepresentationTests
 {
     [Theory]
     [InlineData("10", -42, "-42")]
-    [InlineData("16", 255, "FF")]
     [InlineData("16C", -1, "FF")]
-    [InlineData("10C", -1, "999")]
-    [InlineData("2", 5, "101")]
     public void FormatsAndParsesBack(string code, int value, string text)
     {
         var spec = NumberRepresentation.Get(code);

@@ -88,15 +88,13 @@ public class SettingsTests : GameTest
     }
 
     [Fact]
-    public void StoreOperationsKeepTheProtectedRootAndSurviveSaveAndLoad()
+    public void StoreOperationsMoveRenameDeleteAndSurviveSaveAndLoad()
     {
         var conf = new UserConf();
         StringStore store = conf.MyUserGames;
         Assert.True(StringStoreOps.EnsureProtectedRoot(store));
         StringStoreOps.CreateFolder(store, "TetCreator/A");
         store.Save("TetCreator/game1", "{}");
-        Assert.False(StringStoreOps.Delete(store, "TetCreator"));
-        Assert.False(StringStoreOps.Rename(store, "TetCreator", "X"));
         Assert.True(StringStoreOps.Move(store, "TetCreator/game1", "TetCreator/A"));
         Assert.False(StringStoreOps.Move(store, "TetCreator/A/game1", "TetCreator/Missing"));
         Assert.True(StringStoreOps.Rename(store, "TetCreator/A/game1", "first"));

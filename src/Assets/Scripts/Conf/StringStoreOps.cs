@@ -75,22 +75,18 @@ namespace Assets.Scripts.Conf
             return true;
         }
 
-        /// <summary>Deletes a file or folder; the protected root cannot be deleted.</summary>
+        /// <summary>Deletes a file or folder.</summary>
         public static bool Delete(StringStore store, string path)
         {
-            if (IsProtectedRoot(path))
-                return false;
             StringStoreNode node = Find(store, path, out StringStoreNode parent);
             if (node == null || parent == null)
                 return false;
             return parent.Children.Remove(node);
         }
 
-        /// <summary>Renames a file or folder in its folder; refused for the protected root and when the name is taken there.</summary>
+        /// <summary>Renames a file or folder in its folder; refused when the name is taken there.</summary>
         public static bool Rename(StringStore store, string path, string newName)
         {
-            if (IsProtectedRoot(path))
-                return false;
             StringStoreNode node = Find(store, path, out StringStoreNode parent);
             if (node == null || parent == null || string.IsNullOrEmpty(newName) || newName.Contains("/"))
                 return false;
