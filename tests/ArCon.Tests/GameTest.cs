@@ -30,9 +30,15 @@ public abstract class GameTest : IDisposable
         AuthSession.ResetForTests();
         HexLocalization.ResetForTests();
         LegalDocumentLoader.ResetCacheForTests();
+        ForgetServerCaches();
+        UserConf.Instance.MyUserGames = new StringStore();
+    }
+
+    /// <summary>The mailbox and awards a running game keeps in memory (a new process starts without them).</summary>
+    private static void ForgetServerCaches()
+    {
         Assets.Scripts.App.CompetitionMailboxService.Items.Clear();
         AwardsBarController.ClearCachedEntriesForTests();
-        UserConf.Instance.MyUserGames = new StringStore();
     }
 
     /// <summary>Starts the game like the start program does, agreeing at the first run.</summary>
@@ -52,8 +58,7 @@ public abstract class GameTest : IDisposable
         PlayerPrefs.Reload();
         AuthSession.ResetInMemoryForTests();
         GServerConnectivityService.ResetForTests();
-        Assets.Scripts.App.CompetitionMailboxService.Items.Clear();
-        AwardsBarController.ClearCachedEntriesForTests();
+        ForgetServerCaches();
         UserConf.Instance.MyUserGames = new StringStore();
         return Launch(url, agree: false);
     }

@@ -23,15 +23,21 @@ public class ServerTests : GameTest
 
     public ServerTests()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        port = FreeLoopbackPort();
         Environment.SetEnvironmentVariable("ARCON_SERVER_URL", Url(""));
         StartServer();
     }
 
     private string Url(string path) => "http://127.0.0.1:" + port + path;
+
+    private static int FreeLoopbackPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int free = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return free;
+    }
 
     private void StartServer()
     {
@@ -92,11 +98,7 @@ public class ServerTests : GameTest
     /// <summary>Points the game at a closed loopback port (offline) or back at the server.</summary>
     private void ServerReachable(bool reachable)
     {
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        int closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
-        Environment.SetEnvironmentVariable("ARCON_SERVER_URL", reachable ? Url("") : "http://127.0.0.1:" + closedPort);
+        Environment.SetEnvironmentVariable("ARCON_SERVER_URL", reachable ? Url("") : "http://127.0.0.1:" + FreeLoopbackPort());
     }
 
     /// <summary>A new launch while the server is unreachable, in the kept user's offline session, at another level.</summary>
