@@ -101,6 +101,19 @@ public class PlayTests : GameTest
     }
 
     [Fact]
+    public void ATargetTheSourcesGiveDirectlyOrThatNoLevelReachesStillEndsTheGame()
+    {
+        Launch(GameShareCodec.BuildShareUrl("{\"t\":[[2,4,-1]],\"s\":[[3,4,3],[4,4,2]]}"));
+        Run("cell 5 4", "type 5", "key Return");
+        Assert.Contains("[SaveSolution: Save solution]", Screen);
+        // Positive numbers only: the target's -1 is never placed on a level.
+        Relaunch(GameShareCodec.BuildShareUrl("{\"t\":[[2,4,-1]],\"s\":[[3,4,3],[4,4,2]],\"n\":\"N\"}"));
+        var move = System.Threading.Tasks.Task.Run(() => Run("cell 5 4", "type 5", "key Return"));
+        Assert.True(move.Wait(20000));
+        Assert.Contains("[SaveSolution: Save solution]", Screen);
+    }
+
+    [Fact]
     public void CreatorMarksSourcesTargetAndPlainCellsAndTheGameFollows()
     {
         Launch();

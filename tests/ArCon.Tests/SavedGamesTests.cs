@@ -113,6 +113,9 @@ public class SavedGamesTests : GameTest
         Assert.Equal(new[] { 5, 4, 8 }, Logic.CurrentGame.t[0]);
         Assert.Equal("", Cell(4, 4).Text);
         Assert.Equal(FieldSessionMode.OwnPlay, Disp.GameControllerSCR.CurrentFieldSessionMode);
+        // Every saved state cell is checked, not only the last one.
+        Relaunch(GameShareCodec.BuildShareUrl("{\"t\":[[5,4,8]],\"s\":[[2,4,2],[3,4,3]],\"st\":[[4,4,6],[1,4,1]]}"));
+        Assert.Equal(Prefabs.HexaState.Error, Cell(4, 4).MyState);
     }
 
     [Fact]

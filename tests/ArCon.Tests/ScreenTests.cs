@@ -1,5 +1,7 @@
+using System.Linq;
 using Assets.Scripts.Conf;
 using Assets.Scripts.Scenes.ArCon;
+using Assets.Scripts.Scenes.ArCon.Ui;
 using Player;
 using UnityEngine;
 using UnityEngine.UI;
@@ -34,8 +36,25 @@ public class ScreenTests : GameTest
         Disp.SetMainState(MainStateType.OuterGame);
         Run("frames 2", "button MenuButton");
         Assert.Contains("[B_BackToGame: Back to game (off)]", Screen);
+        Run("key Escape");
+        Assert.True(Disp.MenuControllerGO.activeSelf);
         Run("button B_Quit", "wait 5");
         Assert.True(Program.HasQuit);
+    }
+
+    [Fact]
+    public void AMenuEnabledBeforeItsInitWaitsForItAndOverlaysStayAboveTheBars()
+    {
+        Launch();
+        var menu = new GameObject("EarlyMenu").AddComponent<MenuControllerScript>();
+        menu.Init(Disp);
+        Assert.True(ArConDialogIsOpen());
+        var canvas = new GameObject("Canvas", typeof(RectTransform)).GetComponent<RectTransform>();
+        foreach (string name in new[] { "UiOverlayRoot", "AwardsGalleryRoot", "Other", "Bar" })
+            new GameObject(name, typeof(RectTransform)).transform.SetParent(canvas, false);
+        AwardsBarController.PlaceBelowOverlays(canvas.GetChild(3), canvas);
+        Assert.Equal(new[] { "Other", "Bar", "UiOverlayRoot", "AwardsGalleryRoot" },
+            Enumerable.Range(0, 4).Select(i => canvas.GetChild(i).name));
     }
 
     private static bool ArConDialogIsOpen() => Assets.Scripts.Scenes.ArCon.Ui.ArConDialogInputHub.HasActiveScope;
@@ -71,10 +90,13 @@ public class ScreenTests : GameTest
 
         Run("button SettingsButton", "dropdown GameLevelDropdown 1", "key Escape");
         Assert.Equal(7, g.CurrentGameLevel);
+        g.UiStyleCode = "light";
         Run("button SettingsButton", "button ResetButton");
         Assert.Equal(3, g.CurrentGameLevel);
         Run("button CancelButton");
         Assert.Equal(7, g.CurrentGameLevel);
+        Assert.Same(ArConUiPalette.Light, ArConUiStyleProvider.Current);
+        ArConUiStyleProvider.ApplyFromGameSettings(null);
     }
 
     [Fact]

@@ -14,7 +14,8 @@ public class StartTests : GameTest
         Assert.Contains("[agreement_agree: Agree]", screen);
         Assert.Contains("End-user licence agreement", screen);
         Assert.False(Disp.GameControllerGO.activeSelf);
-        Run("button agreement_agree");
+        Run("toggle Toggle", "button agreement_agree");
+        Assert.True(Assets.Scripts.App.UserAgreementService.NewsletterOptIn);
         Assert.True(Disp.GameControllerGO.activeSelf && Disp.UpperMenuControllerGO.activeSelf);
         Assert.Equal(MainStateType.InGame, Disp.MainState);
         Assert.True(Disp.IsStartupComplete);

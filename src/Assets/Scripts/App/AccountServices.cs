@@ -9,15 +9,20 @@ namespace Assets.Scripts.App
 {
     /// <summary>
     /// The user agreement: the version accepted on this device, taken from the user's profile when
-    /// logged in, and sent to the server (PUT /users/me/agreement) when accepted while logged in.
+    /// logged in, and sent to the server (PUT /users/me/agreement) with the newsletter opt-in when
+    /// accepted while logged in.
     /// </summary>
     public static class UserAgreementService
     {
         private const string AcceptedVersionKey = "USER_AGREEMENT_VERSION";
+        private const string NewsletterKey = "USER_AGREEMENT_NEWSLETTER";
 
         public static string AcceptedVersion => PlayerPrefs.GetString(AcceptedVersionKey, "");
 
         public static bool HasAccepted => !string.IsNullOrEmpty(AcceptedVersion);
+
+        /// <summary>Whether the user asked for news about new puzzles when accepting.</summary>
+        public static bool NewsletterOptIn => PlayerPrefs.GetInt(NewsletterKey, 0) == 1;
 
         public static void SyncFromProfile(ApiUserProfileResponse user)
         {
@@ -28,9 +33,10 @@ namespace Assets.Scripts.App
         }
 
         /// <summary>Accepts on this device; a logged-in user's acceptance must also reach the server.</summary>
-        public static IEnumerator AcceptAndSync(string version, Action<bool> done)
+        public static IEnumerator AcceptAndSync(string version, bool newsletter, Action<bool> done)
         {
             PlayerPrefs.SetString(AcceptedVersionKey, version);
+            PlayerPrefs.SetInt(NewsletterKey, newsletter ? 1 : 0);
             PlayerPrefs.Save();
             if (string.IsNullOrEmpty(AuthSession.Instance.AccessToken))
             {
@@ -38,7 +44,7 @@ namespace Assets.Scripts.App
                 yield break;
             }
             ApiResult result = null;
-            string body = JsonConvert.SerializeObject(new Dictionary<string, string> { { "version", version } });
+            string body = JsonConvert.SerializeObject(new Dictionary<string, object> { { "version", version }, { "newsletter", newsletter } });
             yield return GServerAPIClient.PutJson("/users/me/agreement", body, r => result = r, true);
             done?.Invoke(result != null && result.Success);
         }

@@ -50,11 +50,11 @@ namespace Assets.Scripts.Conf
             if (string.IsNullOrEmpty(path)) return null;
             string[]? parts = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             StringStoreNode? current = Root;
-            foreach (string? part in parts)
+            for (int i = 0; i < parts.Length; i++)
             {
-                // Matches by name regardless of kind and takes the first child, so with a
-                // same-named file and folder Load follows whichever was added first.
-                current = current.Children.FirstOrDefault(c => c.Name == part);
+                // Folders lead to the last part, which is a file, so a same-named file and folder
+                // in one parent are both reachable.
+                current = current.Children.FirstOrDefault(c => c.Name == parts[i] && c.IsFolder == (i < parts.Length - 1));
                 if (current == null) return null;
             }
             // A path to a folder returns null, so Exists is true only for files whose content is

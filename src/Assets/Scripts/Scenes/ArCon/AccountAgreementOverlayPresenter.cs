@@ -41,6 +41,8 @@ namespace Assets.Scripts.Scenes.ArCon
 		/// </summary>
 		private bool resolved;
 		private bool accepted;
+		/// <summary>True while Agree's sync runs; Agree and Cancel wait for it.</summary>
+		private bool syncing;
 
 		public AccountAgreementOverlayPresenter(RectTransform parent, MonoBehaviour coroutineHost, Action onCancel)
 		{
@@ -131,6 +133,11 @@ namespace Assets.Scripts.Scenes.ArCon
 
 		private void OnAgree()
 		{
+			if (syncing)
+			{
+				return;
+			}
+			syncing = true;
 			coroutineHost.StartCoroutine(AcceptRoutine());
 		}
 
@@ -142,7 +149,7 @@ namespace Assets.Scripts.Scenes.ArCon
 		{
 			bool done = false;
 			bool ok = false;
-			yield return UserAgreementService.AcceptAndSync("1.0", success =>
+			yield return UserAgreementService.AcceptAndSync("1.0", newsletterToggle != null && newsletterToggle.isOn, success =>
 			{
 				ok = success;
 				done = true;
@@ -152,6 +159,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			{
 				yield return null;
 			}
+			syncing = false;
 			accepted = ok;
 			resolved = true;
 		}
@@ -162,6 +170,10 @@ namespace Assets.Scripts.Scenes.ArCon
 		/// </summary>
 		private void OnCancel()
 		{
+			if (syncing)
+			{
+				return;
+			}
 			accepted = false;
 			resolved = true;
 			if (onCancel != null)

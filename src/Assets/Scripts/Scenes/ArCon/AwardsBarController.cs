@@ -122,12 +122,16 @@ namespace Assets.Scripts.Scenes.ArCon
             // lifted.
             bar.SetAsLastSibling();
 
-            // Moving a child to the end shifts the later indices down by one, so a child can be
-            // visited twice; this stays harmless because SetAsLastSibling is idempotent for the
-            // ordering needed.
+            // Moving a child to the end shifts the later indices down by one, so the children are
+            // taken in their order before any is moved.
+            var children = new List<Transform>();
             for (var i = 0; i < canvasRt.childCount; i++)
             {
-                var child = canvasRt.GetChild(i);
+                children.Add(canvasRt.GetChild(i));
+            }
+
+            foreach (var child in children)
+            {
                 if (child == null || child == bar)
                 {
                     continue;

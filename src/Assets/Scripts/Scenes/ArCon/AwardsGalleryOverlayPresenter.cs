@@ -48,13 +48,14 @@ namespace Assets.Scripts.Scenes.ArCon
 
         /// <summary>
         /// The metrics are recomputed on each show, so the spacing used at build time may differ.
-        /// This reads the settings without null checks, unlike BuildUi.
+        /// Like BuildUi, it falls back to the standard settings while none are loaded.
         /// </summary>
         public void Show()
         {
             EnsureBuilt();
             dialogMetrics = DialogLayoutMetrics.Compute(
-                disp.MyUserConf.MyGameSettings.MinimalYXRatioPercent);
+                disp.MyUserConf?.MyGameSettings?.MinimalYXRatioPercent
+                ?? Conf.GameSettings.Standard().MinimalYXRatioPercent);
 
             if (titleLabel != null)
             {

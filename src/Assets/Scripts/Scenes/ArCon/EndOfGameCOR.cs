@@ -36,7 +36,7 @@ namespace Assets.Scripts.Scenes.ArCon
             this.target = target;
 
             // The target is animated separately by blinking. Removing it leaves the path list
-            // without it; an empty list makes Run fail on its first index.
+            // without it; an empty list leaves only the blinking.
             this.pathAsList = path.ToList();
             this.pathAsList.Remove(target);
 
@@ -66,7 +66,8 @@ namespace Assets.Scripts.Scenes.ArCon
                 int targetBlinkingTick = 0;
                 while (!CheckTimeIsOver() && !externallyStopped)
                 {
-                    this.pathAsList[pathIdx].SetTemporaryColor(this.gset.EndOfGameChangingColorList[colorIdx]);
+                    if (pathIdx < this.pathAsList.Count)
+                        this.pathAsList[pathIdx].SetTemporaryColor(this.gset.EndOfGameChangingColorList[colorIdx]);
 
                     //jump to the next increment in change so that next time we iterate the color changed change
                     pathIdx++;

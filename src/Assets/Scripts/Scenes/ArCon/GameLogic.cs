@@ -342,7 +342,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 newLevelSet.Clear();
                 debugLogAllSets("Level " + w + " processed", prevLevelsInclLastLevelSet, lastLevelSet, newLevelSet, candidateSet);
                 w++;
-            } while (lastLevelSet.Count > 0 || candidateSet.Count > 0);
+            } while (lastLevelSet.Count > 0 && candidateSet.Count > 0);
         }
 
         /// <summary>
@@ -538,9 +538,9 @@ namespace Assets.Scripts.Scenes.ArCon
                 return;
             }
 
-            // All values are written first and ProcessCell runs once at the end. Its grounding
-            // pass is field-wide, so one call covers every cell written.
-            HexaScript anyProcessed = null;
+            // All values are written first and ProcessCell then runs for each cell written, so
+            // every one of them and its neighbours gets its status.
+            List<HexaScript> processed = new List<HexaScript>();
 
             foreach (int[] cell in solCells)
             {
@@ -565,12 +565,12 @@ namespace Assets.Scripts.Scenes.ArCon
                 hex.Text = NumberRepresentation.Active.Format(cell[2]);
                 hex.MyState = HexaState.Set;
 
-                anyProcessed = hex;
+                processed.Add(hex);
             }
 
-            if (anyProcessed != null)
+            if (processed.Count > 0)
             {
-                ProcessCell(anyProcessed);
+                processed.ForEach(ProcessCell);
             }
             else
             {

@@ -1386,18 +1386,18 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Records the screen size even when settings are missing, so Update does not re-enter
-        /// every frame for an unchanged size.
+        /// Records the screen size only once settings are there, so Update lays the bar out again
+        /// when they appear.
         /// </summary>
         private void ApplyLayout()
         {
-            lastScreenWidth = Screen.width;
-            lastScreenHeight = Screen.height;
-
             if (disp?.MyUserConf?.MyGameSettings == null)
             {
                 return;
             }
+
+            lastScreenWidth = Screen.width;
+            lastScreenHeight = Screen.height;
 
             // The bar's vertical band comes from fixed GameSettings percentages; only the minimal
             // Y/X ratio depends on the user's settings.

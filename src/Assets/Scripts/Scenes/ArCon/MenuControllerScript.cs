@@ -88,6 +88,11 @@ namespace Assets.Scripts.Scenes.ArCon
             ApplyLocalizedMenuLabels();
             arrangeButtons();
             ApplyVirtualScreenMenuLayout();
+            // A menu already enabled before Init takes its input from here.
+            if (gameObject.activeInHierarchy)
+            {
+                inputScope.Activate();
+            }
         }
 
         /// <summary>
@@ -139,8 +144,15 @@ namespace Assets.Scripts.Scenes.ArCon
             menuCanvas = GetComponent<Canvas>();
             contentRoot = ArConUgUiDialogScaffold.CreatePanelRoot(menuCanvas.transform, ContentRootName);
             inputScope = ArConUgUiDialogScaffold.EnsureInputScope(contentRoot);
-            // Cancel (for example Escape or back) behaves like the back-to-game row.
-            inputScope.SetCancelAction(BackToGame);
+            // Cancel (for example Escape or back) behaves like the back-to-game row, and like it
+            // does nothing while that row is disabled.
+            inputScope.SetCancelAction(() =>
+            {
+                if (BackToGameButton.interactable)
+                {
+                    BackToGame();
+                }
+            });
             // Computed once here for building; ApplyVirtualScreenMenuLayout recomputes it on every
             // size change.
             dialogMetrics = DialogLayoutMetrics.Compute(gamset.MinimalYXRatioPercent);
@@ -682,7 +694,7 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Also covers a re-entry before Init, through the uiBuilt guard. Layout, labels and button
+        /// Does nothing before Init, which builds the menu itself. Layout, labels and button
         /// states are refreshed on every entry, because the screen, the language or the game state
         /// may have changed while the menu was hidden.
         /// </summary>
@@ -690,6 +702,10 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             // Entering the main menu (e.g. after Quit Game) silences any playback.
             Disp?.GameAudioSCR?.StopSfx();
+            if (Disp == null)
+            {
+                return;
+            }
             if (!uiBuilt)
             {
                 BuildUiIfNeeded();

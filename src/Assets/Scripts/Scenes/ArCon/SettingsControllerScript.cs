@@ -134,6 +134,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			ArConUgUiStyles.ApplyBodyLabel(contradictingCellsLabel);
 			ArConUgUiStyles.ApplyBodyLabel(minTargetValueLabel);
 			ArConUgUiStyles.ApplyBodyLabel(maxTargetValueLabel);
+			ArConUgUiStyles.ApplyBodyLabel(shareFormatLabel);
 			if (resetButton != null)
 				MobileUiFontScale.ApplyMenuActionButton(resetButton, dialogMetrics);
 			if (saveButton != null)
@@ -308,9 +309,11 @@ namespace Assets.Scripts.Scenes.ArCon
 
 			// Dropdown and slider changes were written straight into the settings object for
 			// preview, so cancelling has to copy the whole baseline back and then re-apply the
-			// language and volumes that were previewed.
+			// language, theme and volumes that were previewed.
 			baselinePrefs.ApplyTo(disp.MyUserConf.MyGameSettings);
 			disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistSettings: false);
+			ArConUiStyleProvider.ApplyFromGameSettings(disp.MyUserConf.MyGameSettings);
+			ArConUiStyleProvider.ApplyAndRefresh();
 			disp.GameAudioSCR?.ApplyVolumes(
 				disp.MyUserConf.MyGameSettings.BackgroundMusicVolumePercent,
 				disp.MyUserConf.MyGameSettings.SoundEffectsVolumePercent);

@@ -177,9 +177,9 @@ namespace Assets.Scripts.Scenes.ArCon
         private bool CanEditFocusedPlayFieldCell()
         {
             TutorialSessionController tutorial = gCtr?.Disp?.TutorialSession;
-            // With no running tutorial every edit is allowed, even when no cell has focus.
-            if (tutorial == null || !tutorial.IsRunning) return true;
+            // No cell has focus: nothing to edit. With no running tutorial every edit is allowed.
             if (focusedPfCell == null) return false;
+            if (tutorial == null || !tutorial.IsRunning) return true;
             return tutorial.AllowsEditingCell(focusedPfCell.X, focusedPfCell.Y);
         }
 

@@ -189,12 +189,13 @@ namespace Assets.Scripts.Scenes.ArCon
             var rowButton = go.AddComponent<Button>();
             rowButton.targetGraphic = bg;
             var rowColors = rowButton.colors;
-            // The normal and selected states keep the fill colour, so a clicked button does not
-            // keep a highlight that hides the selected-row tint.
-            rowColors.normalColor = bg.color;
+            // The tint multiplies the fill, so the normal and selected states tint with white and
+            // keep the fill colour; a clicked button does not keep a highlight that hides the
+            // selected-row tint.
+            rowColors.normalColor = Color.white;
             rowColors.highlightedColor = new Color(ArConUiStyleProvider.Current.FieldBorder.r, ArConUiStyleProvider.Current.FieldBorder.g, ArConUiStyleProvider.Current.FieldBorder.b, 0.45f);
             rowColors.pressedColor = rowColors.highlightedColor;
-            rowColors.selectedColor = bg.color;
+            rowColors.selectedColor = Color.white;
             rowButton.colors = rowColors;
 
             // The label starts after the indent plus the expand-button column, even on rows
