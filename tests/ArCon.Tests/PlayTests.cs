@@ -109,7 +109,7 @@ public class PlayTests : GameTest
         // Positive numbers only: the target's -1 is never placed on a level.
         Relaunch(GameShareCodec.BuildShareUrl("{\"t\":[[2,4,-1]],\"s\":[[3,4,3],[4,4,2]],\"n\":\"N\"}"));
         var move = System.Threading.Tasks.Task.Run(() => Run("cell 5 4", "type 5", "key Return"));
-        Assert.True(move.Wait(20000));
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => move.IsCompleted, 20000));
         Assert.Contains("[SaveSolution: Save solution]", Screen);
     }
 
