@@ -260,24 +260,24 @@ public class Game
     /// <summary>
     /// Крайние по x клетки (с их y) и крайние по y клетки (с их x) среди t[0], s и sol.
     /// </summary>
-    public (int idxXMin, int idxYMin, int idrStraightXPostMin,
+    public (int idxXMin, int idxYMin, int idxXPostMin,
             int idxYPostMin, int idxXMax, int idxYMax,
-            int idrStraightXPostMax, int idxYPostMax)
+            int idxXPostMax, int idxYPostMax)
         GetIdxBoundCoords()
     {
-        #region interests
+        #region start values
 
         int t0x = t[0][0];
         int t0y = t[0][1];
 
         // Стартовые значения результатов
         int xMinCd = t0x;
-        int idrStraightXPostMin = t0x;
+        int idxXPostMin = t0x;
         int idxYMin = t0y;
         int idxYPostMin = t0y;
 
         int xMaxCd = t0x;
-        int idrStraightXPostMax = t0x;
+        int idxXPostMax = t0x;
         int idxYMax = t0y;
         int idxYPostMax = t0y;
 
@@ -307,12 +307,12 @@ public class Game
             // y-границы + соответствующие координаты тайка
             if (siy < idxYPostMin || siy == idxYPostMin && six % 2 == 0)
             {
-                idrStraightXPostMin = six;
+                idxXPostMin = six;
                 idxYPostMin = siy;
             }
             if (siy > idxYPostMax || siy == idxYPostMax && six % 2 != 0)
             {
-                idrStraightXPostMax = six;
+                idxXPostMax = six;
                 idxYPostMax = siy;
             }
 
@@ -346,12 +346,12 @@ public class Game
                 // y-границы + соответствующие координаты тайка
                 if (siy < idxYPostMin || siy == idxYPostMin && six % 2 == 0)
                 {
-                    idrStraightXPostMin = six;
+                    idxXPostMin = six;
                     idxYPostMin = siy;
                 }
                 if (siy > idxYPostMax || siy == idxYPostMax && six % 2 != 0)
                 {
-                    idrStraightXPostMax = six;
+                    idxXPostMax = six;
                     idxYPostMax = siy;
                 }
 
@@ -361,8 +361,8 @@ public class Game
         #endregion
 
 
-        return (xMinCd, idxYMin, idrStraightXPostMin, idxYPostMin,
-            xMaxCd, idxYMax, idrStraightXPostMax, idxYPostMax);
+        return (xMinCd, idxYMin, idxXPostMin, idxYPostMin,
+            xMaxCd, idxYMax, idxXPostMax, idxYPostMax);
     }
 
     /// <summary>

@@ -41,9 +41,9 @@ namespace Assets.Scripts.Scenes.ArCon
             this.pathAsList.Remove(target);
 
             endOfGamePositiveEffect = HierarchyUtil.FindByNameInHierarchy(baseOfCoroutine.gameObject, "EndOfGamePositivEffect");
-            Transform endOfGamePositivEffectTransform = endOfGamePositiveEffect.transform;
+            Transform endOfGamePositiveEffectTransform = endOfGamePositiveEffect.transform;
             // Only x and y follow the target, so the effect keeps its own depth.
-            endOfGamePositivEffectTransform.position = new Vector3(this.target.transform.position.x, this.target.transform.position.y, endOfGamePositivEffectTransform.position.z);
+            endOfGamePositiveEffectTransform.position = new Vector3(this.target.transform.position.x, this.target.transform.position.y, endOfGamePositiveEffectTransform.position.z);
         }
 
         protected override IEnumerator Run()

@@ -183,7 +183,7 @@ namespace Assets.Scripts.Scenes.ArCon
             MyUserEvent.Init();
             _playFieldScript.ResetHexas();
             _choiceFieldScript.ResetHexas();
-            intializeChoiceField();
+            InitializeChoiceField();
             gameLogic = new GameLogic(this);
             gameSource = new GameSource(gameLogic);
             // MyGameEventContainer.Init runs here and again after the game is set up, so no event
@@ -506,7 +506,7 @@ namespace Assets.Scripts.Scenes.ArCon
             // Hexas are always reset and relabelled, since allowed digits can change even when the
             // layout stays the same.
             _choiceFieldScript.ResetHexas();
-            intializeChoiceField();
+            InitializeChoiceField();
         }
 
         private bool UpdateUserInputCheckEvent()
@@ -631,7 +631,7 @@ namespace Assets.Scripts.Scenes.ArCon
             sess.NotifyCellCommitted(h.X, h.Y, h.Text);
         }
 
-        private void intializeChoiceField()
+        private void InitializeChoiceField()
         {
             // Every choice hexa is hidden first; only cells mapped by the current keys are shown
             // again, so leftovers from an earlier layout disappear.
@@ -683,7 +683,7 @@ namespace Assets.Scripts.Scenes.ArCon
         public void RefreshChoiceFieldFromSettings()
         {
             if (_choiceFieldScript == null || ChoiceFieldKeysAndTexts == null) return;
-            intializeChoiceField();
+            InitializeChoiceField();
         }
 
         public void RefreshPlayFieldFromSettings()

@@ -1042,8 +1042,8 @@ namespace Assets.Scripts.Scenes.ArCon
 
             // Only hex and the cells directly connected to it get CheckMyStatus. Grounding is then
             // recomputed for the whole field.
-            List<HexaScript> effektedCells = hex.GetConnectedCells();
-            foreach (HexaScript cell in effektedCells)
+            List<HexaScript> affectedCells = hex.GetConnectedCells();
+            foreach (HexaScript cell in affectedCells)
             {
                 cell.CheckMyStatus();
             }

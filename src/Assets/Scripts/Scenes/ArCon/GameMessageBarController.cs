@@ -303,7 +303,7 @@ namespace Assets.Scripts.Scenes.ArCon
             area.AddComponent<RectMask2D>();
 
             inputField = inputGo.AddComponent<TMP_InputField>();
-            inputField.characterLimit = 255;
+            inputField.characterLimit = GameMessage.MaxLength;
             inputField.lineType = TMP_InputField.LineType.SingleLine;
             inputField.targetGraphic = inputBg;
             inputField.textViewport = editorTextAreaRt;

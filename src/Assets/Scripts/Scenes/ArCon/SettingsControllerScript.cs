@@ -622,13 +622,13 @@ namespace Assets.Scripts.Scenes.ArCon
 
 			// Levels run from 1 to 10 and map to indexes 0 to 9, so level 1 is index 0 and level
 			// 10 is index 9.
-			const int optionCount = 10;
+			const int optionCount = GameSettings.MaxGameLevel;
 			ArConUgUiDialogScaffold.ApplyDropdownLayout(gameLevelDropdown, gameLevelDropdownTemplateRt, optionCount, dialogMetrics);
 
 			int index = gameLevelDropdown.value;
 			suppressDropdownCallback = true;
 			gameLevelDropdown.options.Clear();
-			for (int i = 1; i <= 10; i++)
+			for (int i = GameSettings.MinGameLevel; i <= GameSettings.MaxGameLevel; i++)
 				gameLevelDropdown.options.Add(new TMP_Dropdown.OptionData(i.ToString()));
 			if (index < 0 || index >= gameLevelDropdown.options.Count)
 				index = 0;
@@ -835,7 +835,7 @@ namespace Assets.Scripts.Scenes.ArCon
 				return;
 
 			int level = 1 + index;
-			level = Mathf.Clamp(level, 1, 10);
+			level = Mathf.Clamp(level, GameSettings.MinGameLevel, GameSettings.MaxGameLevel);
 			disp.MyUserConf.MyGameSettings.CurrentGameLevel = level;
 			MarkSettingsEdited();
 		}

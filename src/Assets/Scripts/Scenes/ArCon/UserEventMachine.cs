@@ -33,7 +33,7 @@ namespace Assets.Scripts.Scenes.ArCon
         /// </summary>
         private static UserEventMachine instance;
 
-        public string ChoiseFieldText(KeyCode key)
+        public string ChoiceFieldText(KeyCode key)
         {
             // Returns "" when there is no controller or key table, so every Clicked* check on a
             // purpose then compares against the resolved purpose of "".
@@ -42,7 +42,7 @@ namespace Assets.Scripts.Scenes.ArCon
             return gCtr.ChoiceFieldKeysAndTexts.GetValueOrDefault(key, (0, 0, "")).Item3;
         }
 
-        public string ChoiceFieldPurpose(KeyCode key) => HexLocalization.ResolvePurpose(ChoiseFieldText(key));
+        public string ChoiceFieldPurpose(KeyCode key) => HexLocalization.ResolvePurpose(ChoiceFieldText(key));
 
         public bool ClickedDigit(HexaScript hex)
         {
