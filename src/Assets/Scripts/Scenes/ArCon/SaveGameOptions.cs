@@ -64,7 +64,7 @@ namespace Assets.Scripts.Scenes.ArCon
     /// <summary>Game payload files in the share folder, imported into the user's game store.</summary>
     public static class GamePayloadFile
     {
-        public const string DefaultExtension = ".arcon.json";
+        public const string DefaultExtension = ".arcohex.json";
 
         public static string GetShareFolderPath(string folderOverride)
         {
