@@ -10,54 +10,54 @@ public class Game
 {
 
     /// <summary>
-    /// Массив троек – координаты цели и значение, которое требуется получить.
+    /// Triples of the target: its coordinates and the value to be reached.
     /// </summary>
     public int[][] t;
 
     /// <summary>
-    /// Массив из значений, которые присутствуют в игре. Каждое значение имеет 3-и значения: координата x, координата y и само значение ячейки.
+    /// The values present in the game. Each entry holds three values: the x coordinate, the y coordinate and the cell's value.
     /// </summary>
     public int[][] s;
 
     /// <summary>
-    /// Эталон-решение задачи (тройки x, y, значение).
+    /// The puzzle's reference solution (triples of x, y, value).
     /// </summary>
     public int[][] sol;
 
     /// <summary>
-    /// Игровая сессия: текущее состояние ячеек.
+    /// The game session: the current state of the cells.
     /// </summary>
     public int[][] st;
 
     /// <summary>
-    /// Сообщение с сервера для показа пользователю.
+    /// A message from the server to show to the user.
     /// </summary>
     public string msg;
 
-    /// <summary>Код <see cref="NumberRepresentation"/> для t/s/sol. Отсутствует в JSON = decimal.</summary>
+    /// <summary>The <see cref="NumberRepresentation"/> code for t/s/sol. Missing in the JSON = decimal.</summary>
     public string r;
 
-    /// <summary>Дозволенные значения клеток (<see cref="AllowedNumbers"/>). Отсутствует в JSON = "Z".</summary>
+    /// <summary>The allowed cell values (<see cref="AllowedNumbers"/>). Missing in the JSON = "Z".</summary>
     public string n;
 
-    /// <summary>Код представления без учёта отсутствующего поля.</summary>
+    /// <summary>The representation code, with a missing field taken as the default.</summary>
     public string RepresentationCode => NumberRepresentation.NormalizeCode(r);
 
-    /// <summary>true, если числа в джейсоне в нейтральном decimal-представлении.</summary>
+    /// <summary>true when the numbers in the JSON are in the neutral decimal representation.</summary>
     public bool IsDecimalRepresentation => NumberRepresentation.IsDecimalCode(r);
 
-    /// <summary>Спецификация текущего представления.</summary>
+    /// <summary>The spec of the current representation.</summary>
     public NumberRepresentation.Spec Representation => NumberRepresentation.Get(RepresentationCode);
 
-    /// <summary>Код дозволенных значений (без учёта отсутствующего поля).</summary>
+    /// <summary>The allowed-values code, with a missing field taken as the default.</summary>
     public string AllowedNumbersCode => AllowedNumbers.NormalizeCode(n);
 
-    /// <summary>true, если поле n отсутствует/«Z» — все целые.</summary>
+    /// <summary>true when the field n is missing or "Z": all integers.</summary>
     public bool IsDefaultAllowedNumbers => AllowedNumbers.IsAllIntegersCode(n);
 
     /// <summary>
-    /// Версия генератора, под которую сервер выпустил эту задачу.
-    /// null — версия не указана.
+    /// The generator version for which the server issued this puzzle.
+    /// null: no version given.
     /// </summary>
     public int? gv;
 
@@ -73,9 +73,9 @@ public class Game
     }
 
     /// <summary>
-    /// Копирует сущность.
+    /// Copies a game.
     /// </summary>
-    /// <param name="src">Сущность, которую нужно скопировать.</param>
+    /// <param name="src">The game to copy.</param>
     public Game(Game src)
     {
         // Only the first target triple is copied; any further targets in src are dropped. src.t
@@ -210,7 +210,7 @@ public class Game
     }
 
     /// <summary>
-    /// Границы Idx по ячейкам цели t[0], s и sol.
+    /// The index bounds of the cells of the target t[0], s and sol.
     /// </summary>
     public (int idxXMin, int idxYMin, int idxXMax, int idxYMax) GetIdxBounds()
     {
@@ -258,7 +258,7 @@ public class Game
     }
 
     /// <summary>
-    /// Крайние по x клетки (с их y) и крайние по y клетки (с их x) среди t[0], s и sol.
+    /// The outermost cells in x (with their y) and in y (with their x) among t[0], s and sol.
     /// </summary>
     public (int idxXMin, int idxYMin, int idxXPostMin,
             int idxYPostMin, int idxXMax, int idxYMax,
@@ -270,7 +270,7 @@ public class Game
         int t0x = t[0][0];
         int t0y = t[0][1];
 
-        // Стартовые значения результатов
+        // Start values of the results
         int xMinCd = t0x;
         int idxXPostMin = t0x;
         int idxYMin = t0y;
@@ -284,7 +284,7 @@ public class Game
         #endregion
 
 
-        // расчёт по s
+        // from s
         #region s coords
 
         for (int i = 0; i < s.Length; i++)
@@ -292,7 +292,7 @@ public class Game
             int six = s[i][0];
             int siy = s[i][1];
 
-            // x-границы + соответствующие координаты тайка
+            // x bounds with the matching cell coordinate
             if (six < xMinCd)
             {
                 xMinCd = six;
@@ -304,7 +304,7 @@ public class Game
                 idxYMax = siy;
             }
 
-            // y-границы + соответствующие координаты тайка
+            // y bounds with the matching cell coordinate
             if (siy < idxYPostMin || siy == idxYPostMin && six % 2 == 0)
             {
                 idxXPostMin = six;
@@ -321,7 +321,7 @@ public class Game
         #endregion
 
 
-        // расчёт по sol (если есть)
+        // from sol (if any)
         #region solution coords
 
         if (sol != null)
@@ -331,7 +331,7 @@ public class Game
                 int six = sol[i][0];
                 int siy = sol[i][1];
 
-                // x-границы + соответствующие координаты тайка
+                // x bounds with the matching cell coordinate
                 if (six < xMinCd)
                 {
                     xMinCd = six;
@@ -343,7 +343,7 @@ public class Game
                     idxYMax = siy;
                 }
 
-                // y-границы + соответствующие координаты тайка
+                // y bounds with the matching cell coordinate
                 if (siy < idxYPostMin || siy == idxYPostMin && six % 2 == 0)
                 {
                     idxXPostMin = six;
@@ -366,7 +366,7 @@ public class Game
     }
 
     /// <summary>
-    /// Середина Idx-коробки задачи (абс-округление).
+    /// The middle of the puzzle's index box (absolute, rounded).
     /// </summary>
     public (int xAbs, int yAbs) GetRoundedCenterIdx()
     {
@@ -386,7 +386,7 @@ public class Game
         return "{TARGET:" + XyValueArrToString(t) + ", SOURCE:" + XyValueArrToString(s) + "}";
     }
 
-    /// <summary>Тройки (x, y, значение) в выбранном представлении.</summary>
+    /// <summary>Triples (x, y, value) in the chosen representation.</summary>
     void AppendXyValueArr(StringBuilder sb, int[][] arr)
     {
         NumberRepresentation.Spec spec = Representation;
@@ -456,25 +456,25 @@ public class Game
         return sb.ToString();
     }
 
-    /// <summary>Формат значения выбранного представления (для отображения, оверлея и т.д).</summary>
+    /// <summary>Formats a value in the chosen representation (for display, the overlay and so on).</summary>
     public string FormatValue(int value)
     {
         return Representation.Format(value);
     }
 
-    /// <summary>Распознаёт введённую пользователем строку выбранного представления в число.</summary>
+    /// <summary>Parses a string the user typed in the chosen representation into a number.</summary>
     public bool TryParseValue(string text, out int value)
     {
         return Representation.TryParse(text, out value);
     }
 
-    /// <summary>Снимает эталон-решение (sol).</summary>
+    /// <summary>Removes the reference solution (sol).</summary>
     public void StripSolution()
     {
         this.sol = null;
     }
 
-    /// <summary>Снимает игровую сессию (состояние ячеек).</summary>
+    /// <summary>Removes the game session (the cell state).</summary>
     public void StripState()
     {
         this.st = null;
@@ -572,7 +572,7 @@ public class Game
 
 
     /// <summary>
-    /// Парсит список троек [[x,y,value] × N].
+    /// Parses a list of triples [[x,y,value] × N].
     /// </summary>
     internal static int[][] ParseTriplesList(List<object> list, NumberRepresentation.Spec spec)
     {
@@ -593,7 +593,7 @@ public class Game
         return retval;
     }
 
-    /// <summary>Возвращает число с JSON-токена значения клетки. Только spec; для decimal допускается обычный int.</summary>
+    /// <summary>Returns the number of a cell value's JSON token, read by spec only; a decimal spec also takes a plain int.</summary>
     internal static int ParseValueToken(object token, NumberRepresentation.Spec spec)
     {
         if (token == null)

@@ -6,11 +6,11 @@ using Assets.Scripts.Auth;
 using UnityEngine;
 
 /// <summary>
-/// Клиент архива: отправляет задачу и решение на сервер (POST /games/archive/solve).
+/// Archive client: sends the puzzle and its solution to the server (POST /games/archive/solve).
 /// </summary>
 public static class GameArchiveClient
 {
-    /// <summary>Собирает и шлёт (task, solution) в архив.</summary>
+    /// <summary>Builds and sends (task, solution) to the archive.</summary>
     public static IEnumerator PostSolveRoutine(Game game, int solutionValue)
     {
         // Nothing is sent unless the game has a target array, a source array and a non-empty
@@ -44,7 +44,7 @@ public static class GameArchiveClient
         }, false);
     }
 
-    /// <summary>Публичный для теста: собирает тело /games/archive/solve по протоколу.</summary>
+    /// <summary>Public for tests: builds the /games/archive/solve body by the protocol.</summary>
     public static string BuildSolveRequestJson(Game game, int solutionValue)
     {
         if (game == null) throw new ArgumentNullException(nameof(game));

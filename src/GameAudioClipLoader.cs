@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Загрузка AudioClip из Resources/Media.
+/// Loads AudioClips from Resources/Media.
 /// </summary>
 public static class GameAudioClipLoader
 {
@@ -9,7 +9,7 @@ public static class GameAudioClipLoader
     private const string EditorMediaFolder = "Assets/Resources/Media/";
 
     /// <summary>
-    /// Синхронно загружает клип; null, если клип не найден.
+    /// Loads a clip synchronously; null when the clip is not found.
     /// </summary>
     public static AudioClip LoadClip(string fileName)
     {

@@ -91,7 +91,6 @@ namespace Prefabs
             // Scale multipliers come from the square-cell variant of the game settings.
             var (sAbX, sAbY) = ctrScript.gamset.GetCellScaleMults(isSquareOnPlay: true);
 
-            // Префаб Square, при его отсутствии — Hexa.
             var cellPrefab = Resources.Load<GameObject>("Prefabs/Square");
             // The Square prefab is preferred. Hexa is the fallback when the Square resource is
             // missing.

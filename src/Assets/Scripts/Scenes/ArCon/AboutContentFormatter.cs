@@ -4,7 +4,7 @@ using Assets.Scripts.Conf;
 namespace Assets.Scripts.Scenes.ArCon
 {
 	/// <summary>
-	/// Informacja o grze.
+	/// Information about the game.
 	/// </summary>
 	public static class AboutContentFormatter
 	{

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 
 namespace Assets.Scripts.Scenes.ArCon
 {
-	/// <summary>Umowa użytkownika (opt-in) — nakładka na ekranie menu.</summary>
+	/// <summary>The user agreement (opt-in): an overlay on the menu screen.</summary>
 	public class AccountAgreementOverlayPresenter
 	{
 		/// <summary>

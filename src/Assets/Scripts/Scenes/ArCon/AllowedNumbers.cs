@@ -5,7 +5,7 @@ using Assets.Scripts.Conf;
 namespace Assets.Scripts.Scenes.ArCon
 {
 	/// <summary>
-	/// Kody zestawien liczb dozwolonych.
+	/// Codes of the sets of allowed numbers.
 	/// </summary>
 	public static class AllowedNumbers
 	{
@@ -30,10 +30,10 @@ namespace Assets.Scripts.Scenes.ArCon
 				{ CodeNonNegative, CodeNonNegative },
 			};
 
-		/// <summary>Aktywne zestawienie liczb w biezacym podejsciu do zagadki.</summary>
+		/// <summary>The active set of numbers in the current attempt at the puzzle.</summary>
 		public static string ActiveCode { get; private set; }
 
-		/// <summary>True gdy <see cref="ActiveCode"/> zostal ustawiony i nie zostal zresetowany.</summary>
+		/// <summary>True when <see cref="ActiveCode"/> was set and has not been reset.</summary>
 		public static bool HasSession { get; private set; }
 
 		/// <summary>
@@ -74,8 +74,8 @@ namespace Assets.Scripts.Scenes.ArCon
 		}
 
 		/// <summary>
-		/// True, gdy aktywny zestaw nie wyklucza przeciwnych znakow.
-		/// Bez aktywnej sesji zachowujemy default (pelne Z).
+		/// True when the active set does not exclude opposite signs.
+		/// Without an active session the default (all of Z) is kept.
 		/// </summary>
 		public static bool AllowsComplementRepresentations
 		{
@@ -83,7 +83,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			get { return !HasSession || IsAllIntegersCode(ActiveCode); }
 		}
 
-		/// <summary>Klucz UI dla nazw zestawow (UI nie zna kodow N/N+0).</summary>
+		/// <summary>The UI key for the set names (the UI does not know the codes N/N+0).</summary>
 		public static string DisplayNameKey(string code)
 		{
 			string normalized = NormalizeCode(code);
@@ -99,9 +99,9 @@ namespace Assets.Scripts.Scenes.ArCon
 		}
 
 		/// <summary>
-		/// Kody wyborow wzgledem zbioru wartosci (np. drogi rozwiazania, odpowiedzi).
-		/// Zestawy szersze (<see cref="CodeAllIntegers"/>) zawsze pasuja.
-		/// Gdy <paramref name="alwaysIncludeCode"/> nie spelnia, dodawany jest zgodnie z kolejnoscia <see cref="AllCodes"/>.
+		/// The codes that fit a set of values (for example a solution path or answers).
+		/// Wider sets (<see cref="CodeAllIntegers"/>) always fit.
+		/// When <paramref name="alwaysIncludeCode"/> does not fit, it is added in the order of <see cref="AllCodes"/>.
 		/// </summary>
 		public static IReadOnlyList<string> GetCodesCompatibleWith(
 			System.Collections.Generic.IEnumerable<int> values,

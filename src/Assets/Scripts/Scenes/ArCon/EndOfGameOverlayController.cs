@@ -7,9 +7,9 @@ using UnityEngine.UI;
 namespace Assets.Scripts.Scenes.ArCon
 {
     /// <summary>
-    /// Визуальный дубликат §2.6 (EndOfGame) внутри виртуального экрана dispatcher'а.
-    /// Тот же набор кнопок: «Сохранить текущее решение», «Новая игра».
-    /// Поля ввода/просмотра задачи, решения и отгадки не показываются.
+    /// A visual copy of the end-of-game screen inside the dispatcher's virtual screen.
+    /// The same buttons: "Save current solution" and "New game".
+    /// The fields that enter or show the task, the solution and the guess are not shown.
     /// </summary>
     public class EndOfGameOverlayController : MonoBehaviour
     {
@@ -82,8 +82,8 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Скрывает оверлей, если он случайно остался внутри переданного dispatcher'а после переключения сцены.
-        /// Вызывайте из Dispose/подмены экрана.
+        /// Hides the overlay if it was left inside the given dispatcher after a scene switch.
+        /// Call it on dispose or when the screen is replaced.
         /// </summary>
         public static void HideHostedUnder(Transform dispatcherRoot)
         {
@@ -128,7 +128,7 @@ namespace Assets.Scripts.Scenes.ArCon
             contentRoot.offsetMax = Vector2.zero;
 
             inputScope = ArConUgUiDialogScaffold.EnsureInputScope(contentRoot);
-            // §2.6 в EndOfGame не закрывается кнопкой Back.
+            // The end-of-game screen does not close with Back.
             inputScope.SetCancelAction(() => { });
 
             // The layout metrics depend on the minimal Y/X ratio from user settings.
@@ -143,7 +143,7 @@ namespace Assets.Scripts.Scenes.ArCon
             GameObject barGo = new GameObject("BottomBar", typeof(RectTransform));
             bottomBar = barGo.GetComponent<RectTransform>();
             bottomBar.SetParent(contentRoot, false);
-            // Целиком в полосе 100% ширины (см. FullWidthPixels / §39).
+            // The bar spans the band's full width.
             bottomBar.anchorMin = new Vector2(0f, 0f);
             bottomBar.anchorMax = new Vector2(1f, 0f);
             bottomBar.pivot = new Vector2(0.5f, 0f);
@@ -226,7 +226,7 @@ namespace Assets.Scripts.Scenes.ArCon
             }
         }
 
-        /// <summary>Пересчёт раскладки открытого оверлея при смене разрешения экрана.</summary>
+        /// <summary>Lays out the open overlay again when the screen resolution changes.</summary>
         private void Update()
         {
             if (!isOpen)

@@ -65,12 +65,12 @@ namespace Assets.Scripts.Scenes.ArCon
         public Assets.Scripts.Conf.FieldSessionMode CurrentFieldSessionMode { get; private set; } = Assets.Scripts.Conf.FieldSessionMode.GeneratedPlay;
 
         /// <summary>
-        /// Wahl des Hintergrunds beim Start von hexed.
+        /// Chooses the background when hexed starts.
         ///
-        /// Reihenfolge ist eine feste Policy:
-        ///   1. Tutorial ist aktiv → immer OwnPlay.
-        ///   2. Wettkampf laeuft → CompetitionPlay.
-        ///   3. Sonst: Modus folgt aus dem GameMode und hasPresetGame.
+        /// The order is a fixed policy:
+        ///   1. A tutorial is active → always OwnPlay.
+        ///   2. A competition is running → CompetitionPlay.
+        ///   3. Otherwise the mode follows from the GameMode and hasPresetGame.
         /// </summary>
         public static Assets.Scripts.Conf.FieldSessionMode ResolveInitFieldSessionMode(bool pendingTutorial,
                                                                                        bool competitionActive,
@@ -82,8 +82,8 @@ namespace Assets.Scripts.Scenes.ArCon
             if (pendingTutorial)    return Assets.Scripts.Conf.FieldSessionMode.OwnPlay;
             if (competitionActive)  return Assets.Scripts.Conf.FieldSessionMode.CompetitionPlay;
 
-            // Tutorial als GameMode wird zu Hexplayer normalisiert, damit die nachfolgende
-            // Background-Wahl konsistent ist.
+            // Tutorial as the GameMode is normalised to Hexplayer, so that the background choice
+            // below stays consistent.
             if (gameMode == GameModeType.Tutorial) gameMode = GameModeType.Hexplayer;
             return Assets.Scripts.Conf.FieldBackgroundConfig.ResolveSessionMode(gameMode, hasPresetGame);
         }
@@ -252,7 +252,7 @@ namespace Assets.Scripts.Scenes.ArCon
             MyGameEventContainer.Init();
             if (pendingTutorialInit)
             {
-                // Fokuslinse im Tutorial zunaechst ausblenden.
+                // In a tutorial the focus lens is hidden at first.
                 Assets.Scripts.Conf.FocusLensGeometry.SetVisible(FocusLensGO, false);
                 // In a tutorial the event machine starts with no focus cell; otherwise the first
                 // focus comes from the game logic.
@@ -286,13 +286,13 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Tutorial-Override der Zahlenrepraesentation.
+        /// The tutorial's override of the number representation.
         ///
-        /// Setzt den Code als aktive Repraesentation, uebernimmt ihn in das laufende Spiel
-        /// und baut das Auswahlfeld neu auf. Bei unzulaessigem Code bleibt der Override aus.
+        /// Sets the code as the active representation, takes it into the running game
+        /// and rebuilds the choice field. An invalid code leaves the override off.
         /// </summary>
-        /// <param name="code">Repraesentations-Code.</param>
-        /// <returns>True, wenn die Repraesentation gesetzt und die Felder aktualisiert wurden.</returns>
+        /// <param name="code">Representation code.</param>
+        /// <returns>True when the representation was set and the fields were updated.</returns>
         public bool ForceTutorialRepresentation(string code)
         {
             // An unknown code leaves the active representation and the game unchanged.
@@ -354,7 +354,7 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Zaehlsystem zur Laufzeit umschalten: Spiel, Spielfeld-Zahlen und Auswahlfeld.
+        /// Switches the number system at run time: the game, the play-field numbers and the choice field.
         /// </summary>
         public bool ApplyRepresentation(string code)
         {
@@ -441,8 +441,8 @@ namespace Assets.Scripts.Scenes.ArCon
             // filters complement codes by the allowed numbers now active.
             Assets.Scripts.Scenes.ArCon.AllowedNumbers.SetActive(canonical);
 
-            // Eine aktive Komplement-Repraesentation wird auf die Standard-Repraesentation
-            // der zugehoerigen Basis zurueckgeschaltet.
+            // An active complement representation is switched back to the standard representation
+            // of its base.
             NumberRepresentation.Spec activeSpec = NumberRepresentation.Active;
             if (activeSpec != null && activeSpec.IsComplement)
             {
@@ -598,8 +598,8 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Prueft die zeitgesteuerte Auto-Bestaetigung des aktuellen Bearbeitungs-Schritts
-        /// und verarbeitet bei Ausloesung das Spielereignis.
+        /// Checks the timed auto-confirm of the current edit step
+        /// and, when it fires, processes the game event.
         /// </summary>
         public void TickChangingAutoConfirm()
         {
@@ -617,8 +617,8 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Tutorial-Hook: Bei laufender Tutorial-Session wird die zuletzt bestaetigte
-        /// Spielfeld-Zelle (Koordinate + Text) an die Session gemeldet.
+        /// Tutorial hook: while a tutorial session runs, the last confirmed
+        /// play-field cell (coordinate and text) is reported to the session.
         /// </summary>
         private void NotifyTutorialAfterCommit()
         {
@@ -657,7 +657,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 HexaScript h = _choiceFieldScript.HpArr.GetObj(c, r);
                 h.gameObject.SetActive(true);
 
-                // Purpose und Anzeigetext werden ueber die Lokalisierung aus dem Tastentext aufgeloest.
+                // Purpose and display text are resolved from the key text through the localization.
                 h.Purpose = Assets.Scripts.Conf.HexLocalization.ResolvePurpose(t);
                 h.Text = Assets.Scripts.Conf.HexLocalization.ResolveDisplayText(t);
 
@@ -678,7 +678,7 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Baut das Auswahlfeld aus den aktuellen Einstellungen neu auf.
+        /// Rebuilds the choice field from the current settings.
         /// </summary>
         public void RefreshChoiceFieldFromSettings()
         {
@@ -695,8 +695,8 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Sprachwechsel: jede sichtbare Choice-Hexa bekommt Purpose und Text neu aus der
-        /// Lokalisierung; MyState bleibt unveraendert. Inaktive Hexas bleiben unangetastet.
+        /// Language change: every visible choice cell gets its purpose and text again from the
+        /// localization; MyState stays unchanged. Inactive cells are left alone.
         /// </summary>
         public void RefreshChoiceFieldLabels()
         {
@@ -739,7 +739,7 @@ namespace Assets.Scripts.Scenes.ArCon
             Camera cam = Camera.main;
             // The distance to the plane z = 0 is used so that clicks land on the hexa plane; this
             // relies on the camera looking along the z axis.
-            screenPos.z = -cam.transform.position.z; // Ebene des Spiels (Hexagone liegen hier), nicht der Hintergrund
+            screenPos.z = -cam.transform.position.z; // the game's plane (the cells lie here), not the background
             return cam.ScreenToWorldPoint(screenPos);
         }
 

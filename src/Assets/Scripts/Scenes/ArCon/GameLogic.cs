@@ -496,14 +496,14 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Pfad des Zielfelds berechnen und Restkomplexität c_user berechnen.
-        /// Bei unvollständigem Feld: sol=null.
+        /// Computes the target cell's path and the remaining complexity c_user.
+        /// With an incomplete field: sol = null.
         /// </summary>
         public bool CheckSolutionAndWriteToGame()
         {
             // Cleared before any check so that a failed check never leaves the path of an earlier
             // solve in the game record.
-            g.sol = null; // initial, auch wenn keine gültige Lösung vorliegt.
+            g.sol = null; // initially, even when there is no valid solution.
             if (!hasValidSolutionOnField())
             {
                 return false;
@@ -526,7 +526,7 @@ namespace Assets.Scripts.Scenes.ArCon
             return true;
         }
 
-        /// <summary>Setzt aktuelle Lösung auf das Feld (Archiv-Zug mit Lösung).</summary>
+        /// <summary>Puts the current solution on the field (an archive move with a solution).</summary>
         public void ApplySolutionCellsToPlayField(int[][] solCells)
         {
             if (solCells == null)
@@ -556,7 +556,7 @@ namespace Assets.Scripts.Scenes.ArCon
                     continue;
                 }
 
-                // Quelle/Ziel nicht überschreiben
+                // Sources and targets are not overwritten
                 if (hex.MyState == HexaState.Source || hex.MyState == HexaState.Target)
                 {
                     continue;
@@ -574,18 +574,18 @@ namespace Assets.Scripts.Scenes.ArCon
             }
             else
             {
-                // Auch wenn nichts gesetzt wurde, Grounded-Status aktualisieren.
+                // The grounded state is updated even when nothing was set.
                 setGroundedFlagGlobally();
             }
         }
 
-        /// <summary>Prüft, ob das Feld eine gültige Lösung für das Ziel enthält.</summary>
+        /// <summary>Checks whether the field holds a valid solution for the target.</summary>
         public bool HasValidSolutionOnField()
         {
             return hasValidSolutionOnField();
         }
 
-        /// <summary>Zustand b: Feld mit mindestens einer Zahl in einer Spielzelle.</summary>
+        /// <summary>State b: a field with at least one number in a play cell.</summary>
         public bool HasStateCellsOnField()
         {
             int[][] cells = CollectStateCellsFromPlayField();
@@ -593,8 +593,8 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Sammelt alle Felder aus dem Game-Feld, die Zahlen enthalten und nicht Quelle/Ziel sind.
-        /// Zahlen können grounded, nicht grounded, erfolgreich oder fehlerhaft sein.
+        /// Collects every cell of the game field that holds a number and is no source or target.
+        /// The numbers may be grounded, ungrounded, solved or in error.
         /// </summary>
         public int[][] CollectStateCellsFromPlayField()
         {
@@ -631,16 +631,16 @@ namespace Assets.Scripts.Scenes.ArCon
             return result.ToArray();
         }
 
-        /// <summary>Setzt Zahlen aus einem Zustand (b) auf das Feld.</summary>
+        /// <summary>Puts the numbers of a state (b) on the field.</summary>
         public void ApplyStateCellsToPlayField(int[][] stCells)
         {
-            // Gleiches "Aufpoppen" wie bei Lösung + Quelle/Ziel unverändert
+            // The same "pop-up" as for a solution, with sources and targets unchanged
             ApplySolutionCellsToPlayField(stCells);
         }
 
         /// <summary>
-        /// Zustand b (hexcreator): Spielfeld → g.s, g.t.
-        /// Quelle (S) → g.s, Ziel (T) → g.t, g.sol wird zurückgesetzt.
+        /// State b (hexcreator): play field → g.s, g.t.
+        /// Source (S) → g.s, target (T) → g.t; g.sol is reset.
         /// </summary>
         public void SyncGameFromPlayField()
         {
@@ -862,7 +862,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public void ProcessEvent()
         {
-            if (ctr.Disp.MainState == MainStateType.OuterGame) // nach Rätselende keine weiteren Eingaben auswerten
+            if (ctr.Disp.MainState == MainStateType.OuterGame) // after the puzzle ends no further input is evaluated
             {
                 return;
             }
@@ -871,7 +871,7 @@ namespace Assets.Scripts.Scenes.ArCon
             // Later code that reads g.s and g.t then sees the edited sources and targets.
             if (ctr.Disp.GameMode == GameModeType.Hexcreator && ge.EventType == GameEventType.STATE_CHANGED)
             {
-                SyncGameFromPlayField(); // Zustand aus dem Spielfeld in die Game-Datenstruktur laden
+                SyncGameFromPlayField(); // load the state from the play field into the Game record
             }
 
             // ProcessCell runs before the sound is chosen, so the sound reflects the cell's state
@@ -886,7 +886,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 return;
             }
 
-            if (checkEndOfGame()) // EOF musik starten
+            if (checkEndOfGame()) // start the end-of-game music
             {
                 ctr.Disp.GameAudioSCR?.PlayVictory();
 
@@ -932,9 +932,9 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Vergibt nach fertigem Spiel die Score-Punkte, aktualisiert den besten Wert
-        /// des Games, schreibt die Lösung in g.sol und sendet das Game online an das Archiv.
-        /// Im anonymen Modus wird der Score nur online addiert und dann gepusht.
+        /// After a finished game, awards the score points, updates the game's best value,
+        /// writes the solution into g.sol and sends the game online to the archive.
+        /// In anonymous mode the score is added only online and then pushed.
         /// </summary>
         private void AwardScoreAndArchive(int cUser)
         {
@@ -950,7 +950,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 // added locally and then pushed. Signed-in users get it added and saved without a
                 // push.
                 bool anon = AnonymousUserService.IsAnonymousActive();
-                // Anonym und offline: kein Push, kein Akkumulieren.
+                // Anonymous and offline: no push, nothing added.
                 if (anon && !GServerConnectivityService.IsOnline)
                 {
                     Debug.Log(HexLocalization.Get("anonymous_score.offline_notice"));
@@ -986,7 +986,7 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Anon-Score-Push. Bei Fehler bleibt der Score lokal, es wird nur eine Warnung geloggt.
+        /// Anonymous score push. On failure the score stays local and only a warning is logged.
         /// </summary>
         private static System.Collections.IEnumerator PushAnonymousScoreRoutine(
             long totalScore)
@@ -1006,7 +1006,7 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Führt die zentralen Berechnungen für eine bestimmte Zelle durch, nachdem ein Wert gesetzt/verändert wurde
+        /// Runs the central computations for a cell after a value was set or changed
         /// </summary>
         /// <param name="hex"></param>
         public void ProcessCell(HexaScript hex)

@@ -6,7 +6,7 @@ using Assets.Scripts.Conf;
 
 namespace Assets.Scripts.Scenes.ArCon
 {
-    /// <summary>arco.t v2 — kod wspólny (Base64url gzip).</summary>
+    /// <summary>arco.t v2: the share code (Base64url gzip).</summary>
     public static class GameShareCodec
     {
         public const string GQueryParam = "g";
@@ -94,7 +94,7 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Akceptuje: JSON zaczynający się od <c>{</c>, cały URL share, lub wartość parametru <c>g</c>.
+        /// Accepts JSON starting with <c>{</c>, a whole share URL, or the value of the <c>g</c> parameter.
         /// </summary>
         public static bool TryDecodeToJson(string input, out string json, out string error)
         {
@@ -145,7 +145,7 @@ namespace Assets.Scripts.Scenes.ArCon
             }
         }
 
-        /// <summary>Wyodrębnia wartość <c>g</c> z URL-a lub nadal URL-encoded parametrów.</summary>
+        /// <summary>Extracts the value of <c>g</c> from a URL or from still URL-encoded parameters.</summary>
         public static string ExtractGParam(string input)
         {
             if (string.IsNullOrWhiteSpace(input))

@@ -110,7 +110,7 @@ namespace Assets.Scripts.Scenes.ArCon
 		}
 
 		/// <summary>
-		/// Rendert alle UI-Farben nach einem <see cref="ArConUiStyleProvider.ThemeChanged"/>-Event neu.
+		/// Redraws all UI colours after a <see cref="ArConUiStyleProvider.ThemeChanged"/> event.
 		/// </summary>
 		public void RefreshTheme()
 		{
@@ -479,8 +479,8 @@ namespace Assets.Scripts.Scenes.ArCon
 		}
 
 		/// <summary>
-		/// Markiert die Einstellungen als geändert, sobald sich der Text eines Zahlenfeldes ändert.
-		/// Cancel/schließen verwirft die Änderung, Save übernimmt sie.
+		/// Marks the settings as changed as soon as the text of a number field changes.
+		/// Cancel or closing discards the change; Save keeps it.
 		/// </summary>
 		private void WireIntegerFieldLiveDirty(TMP_InputField field)
 		{

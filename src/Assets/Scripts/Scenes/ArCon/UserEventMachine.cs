@@ -231,7 +231,7 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Setzt den Fokus auf dem Spielfeld ohne Events — nur Zellgröße/Sorting zurück.
+        /// Clears the play-field focus without events: only the cell size and sorting are reset.
         /// </summary>
         public void ClearPlayFieldFocus()
         {
@@ -482,8 +482,8 @@ namespace Assets.Scripts.Scenes.ArCon
         }
 
         /// <summary>
-        /// Einstiegsfenster nach <see cref="NoteChangingEdit"/> abgelaufen und aktuell noch im
-        /// <see cref="UEM_STATE.CHANGING"/>-Zustand: Zelle bleibt im Fokus, Event feuern, ggf. Signal.
+        /// When the entry window after <see cref="NoteChangingEdit"/> has run out and the machine is still in the
+        /// <see cref="UEM_STATE.CHANGING"/> state: the cell keeps the focus, the event fires, and a signal if any.
         /// </summary>
         public bool TickChangingAutoConfirm(System.DateTime now)
         {
@@ -504,7 +504,7 @@ namespace Assets.Scripts.Scenes.ArCon
             return gCtr.MyGameEventContainer.CheckEventIsFired();
         }
 
-        /// <summary>Wie Pfeil/Ok: normalisierte Zelle mit altem Zustand ins Event, Fokus bleibt.</summary>
+        /// <summary>As arrow/OK: the normalised cell with its old state goes into the event; the focus stays.</summary>
         private void ConfirmChangingKeepFocus()
         {
             if (focusedPfCell == null)

@@ -4,7 +4,7 @@ using Assets.Scripts.Conf;
 namespace Assets.Scripts.Scenes.ArCon
 {
     /// <summary>
-    /// Eine Reihe im Spielen-Kontextbaum (inkl. Wurzel <c>TetCreator</c>).
+    /// One row of the games tree (the root <c>TetCreator</c> included).
     /// </summary>
     public sealed class TreeFlatRow
     {
@@ -23,13 +23,13 @@ namespace Assets.Scripts.Scenes.ArCon
     }
 
     /// <summary>
-    /// Flache Zeilenliste für die aufklappbare Datei-Hierarchie im Spielen-Kontextmenue.
-    /// Ordner ohne Kinder werden als Blattknoten behandelt (ohne Pluszeichen).
+    /// A flat row list for the expandable file hierarchy in the games menu.
+    /// Folders without children are treated as leaves (no plus sign).
     /// </summary>
     public static class UserGamesTreeFlatRows
     {
         /// <summary>
-        /// <paramref name="expandedFolders"/> — Pfade der aufgeklappten Ordner; bei <c>null</c> ist nur die Wurzel aufgeklappt.
+        /// <paramref name="expandedFolders"/>: the paths of the expanded folders; with <c>null</c> only the root is expanded.
         /// </summary>
         public static List<TreeFlatRow> Build(StringStore store, ISet<string> expandedFolders)
         {
