@@ -918,7 +918,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 // seconds when no audio component exists.
                 float solutionPhaseStart = !isCompetition
                     ? -1f
-                    : (ctr.Disp.GameAudioSCR?.VictoryFanfareDurationSeconds ?? 7f);
+                    : (ctr.Disp.GameAudioSCR?.VictoryFanfareDurationSeconds ?? GameAudioController.DefaultVictoryFanfareDurationSeconds);
 
                 EndOfGameCOR eogCor = EndOfGameCOR.GetInstance(ctr, null, null, solutionPhaseStart, target.Path, target, ctr.Disp.MyUserConf.MyGameSettings);
                 currentEogCoroutine = eogCor;

@@ -521,8 +521,7 @@ namespace Assets.Scripts.Scenes.ArCon
         private System.Collections.IEnumerator HideRepresentationTooltipAfterDelay()
         {
             // Always 3 seconds; realtime, so the tooltip also hides when time scale is 0.
-            var delay = Mathf.Max(0.5f, 3f);
-            yield return new WaitForSecondsRealtime(delay);
+            yield return new WaitForSecondsRealtime(3f);
             HideRepresentationTooltip();
         }
 
@@ -542,8 +541,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         private System.Collections.IEnumerator HideAllowedNumbersTooltipAfterDelay()
         {
-            var delay = Mathf.Max(0.5f, 3f);
-            yield return new WaitForSecondsRealtime(delay);
+            yield return new WaitForSecondsRealtime(3f);
             HideAllowedNumbersTooltip();
         }
 
