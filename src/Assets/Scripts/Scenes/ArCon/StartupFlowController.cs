@@ -4,7 +4,6 @@ using Assets.Scripts.Auth;
 using Assets.Scripts.Scenes.ArCon.Ui;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Assets.Scripts.Scenes.ArCon
 {
@@ -92,14 +91,8 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             if (curtain != null)
                 return;
-            curtain = new GameObject("BrandCurtain", typeof(RectTransform));
-            var rt = curtain.GetComponent<RectTransform>();
-            rt.SetParent(transform, false);
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
-            ArConUgUiStyles.ApplySolidFill(curtain.AddComponent<Image>(), ArConUiTheme.PanelBackground);
+            RectTransform rt = ArConUgUiDialogScaffold.CreatePanelRoot(transform, "BrandCurtain");
+            curtain = rt.gameObject;
             var label = new GameObject("BrandName", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
             label.transform.SetParent(rt, false);
             label.text = Conf.HexLocalization.Get("app.title");
